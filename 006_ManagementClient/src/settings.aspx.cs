@@ -10,8 +10,8 @@ using System.Web.SessionState;
 using System.Web.Security;
 using System.Web.Profile;
 using SSPRHelper;
-using AdminFrame;
-using AdminSvc;
+using AdminFrame = ManagementClient.AdminFrame;
+using ManagementClient.AdminSvc;
 
 namespace ManagementClient
 {

@@ -8,7 +8,7 @@ using ManagementClient;
 
 namespace ASP
 {
-	public class questions_aspx : ManagementClient.questions, IHttpHandler
+	public class questions_aspx : ManagementClient.questions, System.Web.SessionState.IRequiresSessionState, IHttpHandler
 	{
 		private static bool initialized;
 		private static object stringResource;

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using ManagementClient.AdminSvc;
+
+namespace ManagementClient
+{
+    /// <summary>
+    /// Sorts the question records the service returns into neutral questions (empty Language) and
+    /// their translations (same GUID, a language code). A translation only carries its text; the
+    /// other properties come from its neutral question.
+    /// </summary>
+    public class SystemQuestionHelper
+    {
+        private SystemQuestion[] m_questions;
+        private List<SystemQuestion> m_neutralQuestions = new List<SystemQuestion>();
+
+        public SystemQuestionHelper(SystemQuestion[] questions)
+        {
+            m_questions = questions;
+            foreach (SystemQuestion q in questions)
+            {
+                if (String.IsNullOrEmpty(q.Language))
+                    m_neutralQuestions.Add(q);
+            }
+        }
+
+        public SystemQuestion[] NeutralQuestions
+        {
+            get { return m_neutralQuestions.ToArray(); }
+        }
+
+        /// <summary>
+        /// Returns each question in the language, or its neutral record (Language empty) when it
+        /// has no translation.
+        /// </summary>
+        public SystemQuestion[] GetLocalizedQuestions(string szLanguage)
+        {
+            List<SystemQuestion> questions = new List<SystemQuestion>();
+            foreach (SystemQuestion q in m_neutralQuestions)
+            {
+                questions.Add(GetLocalizedQuestion(q.GUID, szLanguage));
+            }
+            return questions.ToArray();
+        }
+
+        /// <summary>
+        /// Returns the question's translation into the language, completed from its neutral
+        /// record, or the neutral record itself when there is no translation.
+        /// </summary>
+        public SystemQuestion GetLocalizedQuestion(Guid guid, string szLanguage)
+        {
+            SystemQuestion neutral = null;
+            SystemQuestion localized = null;
+            foreach (SystemQuestion q in m_questions)
+            {
+                if (q.GUID != guid)
+                    continue;
+                if (String.IsNullOrEmpty(q.Language))
+                    neutral = q;
+                else if (!String.IsNullOrEmpty(szLanguage) && q.Language == szLanguage)
+                    localized = q;
+            }
+            if (localized == null || neutral == null)
+                return neutral;
+
+            localized.Status = neutral.Status;
+            localized.Required = neutral.Required;
+            localized.CorrectResponseWeight = neutral.CorrectResponseWeight;
+            localized.WrongResponseWeight = neutral.WrongResponseWeight;
+            localized.AnswerSource = neutral.AnswerSource;
+            localized.ExternalValidator = neutral.ExternalValidator;
+            localized.MinLength = neutral.MinLength;
+            localized.RegExp = neutral.RegExp;
+            localized.Options = neutral.Options;
+            return localized;
+        }
+    }
+}
