@@ -8,6 +8,7 @@
 </head>
 <body>
 <form id="form1" runat="server">
+<div class="frame">
 <table class="main" cellspacing="0">
     <tr><td class="cell_end">
         <%= ManagementClient.GuiHelper.GetString("Admin.Common~SearchFilter") %>
@@ -24,6 +25,7 @@
 <div class="submit">
     <button id="btOK" runat="server" type="button" class="button" onclick="onEditorOK()">OK</button>
     <button id="btCancel" runat="server" type="button" class="button" onclick="window.close()"><%= ManagementClient.GuiHelper.GetString("Admin.Common~ButtonCancel") %></button>
+</div>
 </div>
 </form>
 </body>
