@@ -104,6 +104,26 @@ namespace Tests.Sites
             return Regex.Match(result, "<" + method + "Result>([^<]*)<").Groups[1].Value;
         }
 
+        private class Row { public string Guid, Text, Enabled, Required; public int Weight; }
+
+        /// <summary>
+        /// The rows of the question list: the link (its ID holds the GUID), Enabled, Required, Weight.
+        /// </summary>
+        private static List<Row> Rows(string html)
+        {
+            return Regex.Matches(html, @"\$(\{[0-9a-f-]+\})&#39;[^>]*>(?:<img[^>]*>)?([^<]*)</a></td><td[^>]*>(Yes|No)</td><td[^>]*>(Yes|No)</td><td[^>]*>(-?[0-9]+) ")
+                .Cast<Match>().Select(m => new Row { Guid = m.Groups[1].Value, Text = WebUtility.HtmlDecode(m.Groups[2].Value),
+                    Enabled = m.Groups[3].Value, Required = m.Groups[4].Value, Weight = int.Parse(m.Groups[5].Value) }).ToList();
+        }
+
+        /// <summary>
+        /// Posts the questions page as its links and auto-postback lists do (__doPostBack).
+        /// </summary>
+        private string Event(string html, string target, params string[] changes)
+        {
+            return Post("questions.aspx", html, new[] { "__EVENTTARGET", target }.Concat(changes).ToArray());
+        }
+
         [Fact]
         public void SettingsAreShownAndValuesTheValidatorsRefuseAreNotSaved()
         {
@@ -174,6 +194,106 @@ namespace Tests.Sites
             finally
             {
                 Post("settings.aspx", Get("settings.aspx"), "ExcludedUsers_value", excluded, P + "btSubmit", "Submit");
+            }
+        }
+
+        [Fact]
+        public void QuestionListIsShownPerLanguageWithThePointsFooterAndSortedByEachColumn()
+        {
+            string html = Get("questions.aspx");
+            List<Row> rows = Rows(html);
+            Assert.NotEmpty(rows);
+            Match footer = Regex.Match(html, @"Total points of the required questions: ([0-9]+) \(success level: ([0-9]+)\)");
+            int total = int.Parse(footer.Groups[1].Value);
+            Assert.Equal(rows.Where(r => r.Enabled == "Yes" && r.Required == "Yes").Sum(r => r.Weight), total);
+            Assert.Equal(total < int.Parse(footer.Groups[2].Value), html.Contains("cannot reach the authentication success level"));
+
+            string settings = Get("settings.aspx");
+            string success = Value(settings, P + "txtSuccess");
+            try
+            {
+                Post("settings.aspx", settings, P + "txtSuccess", (total + 1).ToString(), P + "btSubmit", "Submit");
+                Assert.Contains("cannot reach the authentication success level", Get("questions.aspx"));
+            }
+            finally
+            {
+                Post("settings.aspx", Get("settings.aspx"), P + "txtSuccess", success, P + "btSubmit", "Submit");
+            }
+
+            html = Event(html, P + "header_0");
+            Assert.Equal(Rows(html).Select(r => r.Text).OrderBy(t => t, StringComparer.CurrentCultureIgnoreCase), Rows(html).Select(r => r.Text));
+            html = Event(html, P + "header_1");
+            Assert.Equal(Rows(html).Select(r => r.Enabled).OrderByDescending(e => e), Rows(html).Select(r => r.Enabled));
+            html = Event(html, P + "header_2");
+            Assert.Equal(Rows(html).Select(r => r.Required).OrderByDescending(e => e), Rows(html).Select(r => r.Required));
+            html = Event(html, P + "header_3");
+            Assert.Equal(Rows(html).Select(r => r.Weight).OrderByDescending(w => w), Rows(html).Select(r => r.Weight));
+            // The order is kept for the administrator.
+            Assert.Equal(Rows(html).Select(r => r.Guid), Rows(Get("questions.aspx")).Select(r => r.Guid));
+
+            html = Event(html, P + "cbLanguages", P + "cbLanguages", "de");
+            Assert.Equal("de", List(html, "cbLanguages").Single(o => o.Selected).Value);
+            Assert.Equal(rows.Count, Rows(html).Count);
+            // "*German": some enabled question lacks its German text, and its row carries the warning.
+            Assert.True(!List(html, "cbLanguages").Single(o => o.Value == "de").Text.StartsWith("*") || html.Contains("src='warning.gif'"));
+        }
+
+        [Fact]
+        public void QuestionIsCreatedWithTranslationAndAclThenModifiedClonedAndDisabled()
+        {
+            string text = "Favourite colour " + Guid.NewGuid().ToString("N").Substring(0, 6) + "?";
+            string html = Event(Get("questions.aspx"), P + "cbLanguages", P + "cbLanguages", "de");
+            html = Post("questions.aspx", html, P + "btNewQuestion", "New question");
+            html = Post("questions.aspx", html, P + "btSearch", "Search");
+            html = Post("questions.aspx", html, P + "lbACL", "Helpdesk", P + "btAddAllowEntry", ">>");
+            html = Post("questions.aspx", html, P + "lbACL", "Staff", P + "btAddDenyEntry", ">>");
+            html = Post("questions.aspx", html, P + "txtQuestionText", text, P + "txtLocalizedText", "Lieblingsfarbe?",
+                P + "txtCorrectWeight", "7", P + "txtWrongWeight", "-3", P + "txtMinLength", "2", P + "ckRequired", null, P + "ckEnabled", "on", P + "btSubmit", "Create");
+            Row row = Rows(html).Single(r => r.Text == "Lieblingsfarbe?");
+            Assert.Equal("Yes", row.Enabled);
+            Assert.Equal(7, row.Weight);
+
+            // Modified: a new weight, and the ACL gets entries of the second domain.
+            // Switching the domain stores it as the DisplayDomain; it is put back afterwards.
+            string domain = Value(Get("excludedUsersEditor.aspx"), "lbTrustDomains");
+            html = Event(html, P + row.Guid);
+            Assert.Equal(text, Value(html, P + "txtQuestionText"));
+            Assert.Equal("Lieblingsfarbe?", Value(html, P + "txtLocalizedText"));
+            Assert.Equal(new[] { "Helpdesk" }, List(html, "lbAllowACL").Select(o => o.Text));
+            Assert.Equal(new[] { "Staff" }, List(html, "lbDenyACL").Select(o => o.Text));
+            try
+            {
+                html = Event(html, P + "lbTrustDomains", P + "lbTrustDomains", "SALES");
+                html = Event(html, P + "ckShowUsers", P + "ckShowUsers", "on");
+                html = Post("questions.aspx", html, P + "lbACL", "Sales Team", P + "btAddAllowEntry", ">>");
+                html = Post("questions.aspx", html, P + "lbACL", "Erin Green", P + "btAddDenyEntry", ">>");
+                html = Post("questions.aspx", html, P + "txtCorrectWeight", "9", P + "btSubmit", "Modify");
+                Assert.Equal(9, Rows(html).Single(r => r.Guid == row.Guid).Weight);
+                html = Event(html, P + row.Guid);
+                Assert.Equal(new[] { "Sales Team" }, List(html, "lbAllowACL").Select(o => o.Text));
+                Assert.Equal(new[] { "Erin Green" }, List(html, "lbDenyACL").Select(o => o.Text));
+                html = Event(html, P + "lbTrustDomains", P + "lbTrustDomains", "CORP");
+                Assert.Equal(new[] { "Helpdesk" }, List(html, "lbAllowACL").Select(o => o.Text));
+                Assert.Equal(new[] { "Staff" }, List(html, "lbDenyACL").Select(o => o.Text));
+            }
+            finally
+            {
+                html = Event(html, P + "lbTrustDomains", P + "lbTrustDomains", domain);
+            }
+
+            // Cloned: a second question with its own GUID and translation.
+            html = Post("questions.aspx", html, P + "txtLocalizedText", "Lieblingsfarbe (Kopie)?", "CloneQuestion", "True", P + "btSubmit", "Modify");
+            Row clone = Rows(html).Single(r => r.Text == "Lieblingsfarbe (Kopie)?");
+            Assert.NotEqual(row.Guid, clone.Guid);
+            Assert.Equal(9, clone.Weight);
+            Assert.Contains(Rows(html), r => r.Guid == row.Guid && r.Text == "Lieblingsfarbe?");
+
+            // Disabled: both questions are no longer offered.
+            foreach (string guid in new[] { row.Guid, clone.Guid })
+            {
+                html = Event(html, P + guid);
+                html = Post("questions.aspx", html, P + "ckEnabled", null, P + "btSubmit", "Modify");
+                Assert.Equal("No", Rows(html).Single(r => r.Guid == guid).Enabled);
             }
         }
     }
