@@ -108,6 +108,9 @@ namespace UnManagedWindowsSDK
         static extern int NetUserGetInfo(IntPtr szServer, IntPtr szName, int nLevel, ref IntPtr oInfo);
 
         [DllImport("Netapi32.Dll")]
+        static extern int NetUserSetInfo(IntPtr szServer, IntPtr szName, int nLevel, IntPtr pInfo, IntPtr pParmErr);
+
+        [DllImport("Netapi32.Dll")]
         static extern int NetApiBufferFree(IntPtr pBuffer);
 
         [DllImport("ntdsapi.dll", CharSet = CharSet.Unicode)]
@@ -479,6 +482,120 @@ namespace UnManagedWindowsSDK
             CloseServiceHandle(hScm);
 
             return bRet;
+        }
+        #endregion
+
+        #region SetUserInfo
+        private const int UF_LOCKOUT = 0x0010;
+        private const int SERVICE_RUNNING = 4;
+
+        /// <summary>
+        /// Sets the password of the user ("DOMAIN\name" or a name in the machine's domain) at the
+        /// domain controller. Returns the network management status: 0 on success, for example
+        /// 2245 (NERR_PasswordTooShort) when the domain's password policy refuses the password.
+        /// </summary>
+        public static int SetUserPassword(string szUserName, string szPassword)
+        {
+            // USER_INFO_1003 holds only the pointer to the password.
+            IntPtr pPassword = Marshal.StringToHGlobalUni(szPassword == null ? "" : szPassword);
+            IntPtr pInfo = Marshal.AllocHGlobal(IntPtr.Size);
+            Marshal.WriteIntPtr(pInfo, pPassword);
+
+            int nRet = SetUserInfo(szUserName, 1003, pInfo);
+
+            Marshal.FreeHGlobal(pInfo);
+            Marshal.FreeHGlobal(pPassword);
+            return nRet;
+        }
+
+        /// <summary>
+        /// Unlocks the user's account: reads its flags (level 20) and writes them back without
+        /// UF_LOCKOUT (USER_INFO_1008). Returns the network management status.
+        /// </summary>
+        public static int UnlockUserAccount(string szUserName)
+        {
+            string szName = szUserName;
+            IntPtr server = GetUserServer(ref szName);
+            IntPtr namePtr = Marshal.StringToHGlobalUni(szName);
+            IntPtr pBuffer = IntPtr.Zero;
+
+            int nRet = NetUserGetInfo(server, namePtr, 20, ref pBuffer);
+
+            Marshal.FreeHGlobal(server);
+            Marshal.FreeHGlobal(namePtr);
+
+            if (NERR_SUCCESS != nRet)
+                return nRet;
+
+            USER_INFO_20 user = (USER_INFO_20)Marshal.PtrToStructure(pBuffer, typeof(USER_INFO_20));
+            NetApiBufferFree(pBuffer);
+
+            IntPtr pInfo = Marshal.AllocHGlobal(DWORD_SIZE);
+            Marshal.WriteInt32(pInfo, user.Flags & ~UF_LOCKOUT);
+            nRet = SetUserInfo(szUserName, 1008, pInfo);
+            Marshal.FreeHGlobal(pInfo);
+            return nRet;
+        }
+
+        /// <summary>
+        /// Returns whether the password-change service is running; false when it cannot be
+        /// opened or queried.
+        /// </summary>
+        public static bool IsNTServiceRunning()
+        {
+            IntPtr hScm = OpenSCManager(null, null, SC_DESIRED_ACCESS);
+            if (IntPtr.Zero == hScm)
+                return false;
+
+            bool bRunning = false;
+            IntPtr hSvr = OpenService(hScm, SSPR_SERVICE_NAME, SC_DESIRED_ACCESS);
+            if (IntPtr.Zero != hSvr)
+            {
+                ServiceStatus theStatus = new ServiceStatus();
+                int junk = 0;
+                bRunning = QueryServiceStatusEx(hSvr, SC_STATUS_PROCESS_INFO, ref theStatus, Marshal.SizeOf(theStatus), ref junk)
+                    && SERVICE_RUNNING == theStatus.dwCurrentState;
+                CloseServiceHandle(hSvr);
+            }
+            CloseServiceHandle(hScm);
+            return bRunning;
+        }
+
+        private static int SetUserInfo(string szUserName, int nLevel, IntPtr pInfo)
+        {
+            string szName = szUserName;
+            IntPtr server = GetUserServer(ref szName);
+            IntPtr namePtr = Marshal.StringToHGlobalUni(szName);
+
+            int nRet = NetUserSetInfo(server, namePtr, nLevel, pInfo, IntPtr.Zero);
+
+            Marshal.FreeHGlobal(server);
+            Marshal.FreeHGlobal(namePtr);
+            return nRet;
+        }
+
+        /// <summary>
+        /// Returns the name of the controller of the user's domain (to be freed with FreeHGlobal,
+        /// zero when none is found) and leaves the name without its domain in szUserName.
+        /// </summary>
+        private static IntPtr GetUserServer(ref string szUserName)
+        {
+            IntPtr domainPtr = IntPtr.Zero;
+            if (-1 != szUserName.IndexOf('\\'))
+            {
+                domainPtr = Marshal.StringToHGlobalUni(szUserName.Split('\\')[0]);
+                szUserName = szUserName.Split('\\')[1];
+            }
+
+            IntPtr dcPtr = IntPtr.Zero;
+            int nRet = NetGetDCName(IntPtr.Zero, domainPtr, ref dcPtr);
+            Marshal.FreeHGlobal(domainPtr);
+            if (NERR_SUCCESS != nRet)
+                return IntPtr.Zero;
+
+            IntPtr server = Marshal.StringToHGlobalUni(Marshal.PtrToStringUni(dcPtr));
+            NetApiBufferFree(dcPtr);
+            return server;
         }
         #endregion
 

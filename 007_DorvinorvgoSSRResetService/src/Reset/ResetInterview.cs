@@ -905,7 +905,8 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
         /// <param name="szMessage">E-mail message</param>
         private void SendAlert(String szFrom, String szTo, String szSubject, String szMessage)
         {
-            AlertEmailer emailer = new AlertEmailer(GetAlertSettings().MailServer, szFrom, szTo, szSubject, szMessage);
+            EmailAlerts alerts = GetAlertSettings();
+            AlertEmailer emailer = new AlertEmailer(alerts.MailServer, alerts.MailServerPort, szFrom, szTo, szSubject, szMessage);
 
             // E-mail is sent on a separate thread so that slow SMTP does not hold up the reset
             // response. Failures are swallowed inside Send.
@@ -972,10 +973,8 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
         //Gets the UserText Object
         private UserText GetUserTextObject(string langCode)
         {
+            // The texts are in the web services site's folder, which is the application's base.
             string applicationpath = AppDomain.CurrentDomain.BaseDirectory;
-            // The service must run from a path containing a "\webservices\" folder; otherwise
-            // IndexOf returns -1 and Substring throws.
-            applicationpath = applicationpath.Substring(0, applicationpath.ToLower().IndexOf("\\webservices\\")) + "\\webservices";
 
             try
             {
@@ -992,9 +991,10 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
         /// </summary>
         protected class AlertEmailer
         {
-            public AlertEmailer(String server, String from, String to, String subject, String body)
+            public AlertEmailer(String server, int port, String from, String to, String subject, String body)
             {
                 m_server = server;
+                m_port = port;
                 m_from = from;
                 m_to = to;
                 m_subject = subject;
@@ -1008,7 +1008,7 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
             {
                 try
                 {
-                    SmtpClient client = new SmtpClient(m_server);
+                    SmtpClient client = new SmtpClient(m_server, m_port);
                     // Branding is applied to the subject and body at send time, after the
                     // placeholders have been filled in.
                     client.Send(m_from, m_to, Branding.Brand(m_subject), Branding.Brand(m_body));
@@ -1019,6 +1019,7 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
             }
 
             private String m_server;
+            private int m_port;
             private String m_from;
             private String m_to;
             private String m_subject;
