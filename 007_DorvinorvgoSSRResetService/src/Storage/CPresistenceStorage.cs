@@ -28,11 +28,22 @@ namespace StorageInterface
         }
 
         /// <summary>
-        /// Fills the DataSet from its file; a missing file leaves it empty.
+        /// Fills the DataSet (which must be empty) from its file; a missing file leaves it empty.
         /// </summary>
         public void Read(DataSet oDataSet)
         {
             string szFile = Path.Combine(StoreFolder, oDataSet.DataSetName + ".xml");
+            // Times are kept as written, without a time zone, so that any time reads back.
+            foreach (DataTable oTable in oDataSet.Tables)
+            {
+                foreach (DataColumn oColumn in oTable.Columns)
+                {
+                    if (oColumn.DataType == typeof(DateTime))
+                    {
+                        oColumn.DateTimeMode = DataSetDateTime.Unspecified;
+                    }
+                }
+            }
             lock (m_oLock)
             {
                 if (File.Exists(szFile))
