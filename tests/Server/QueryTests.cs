@@ -38,6 +38,19 @@ namespace Tests.Server
             PasswordReset client = Server.Client();
             Assert.Contains("sales.example.com", client.GetTrustedDomains());
             Assert.True(client.IsNTServiceRunning());
+
+            // The stand-in's service table says stopped (1) instead of running (4).
+            string file = Environment.GetEnvironmentVariable("SSPR_DOMAIN_DATA");
+            string data = File.ReadAllText(file);
+            File.WriteAllText(file, data.Replace("SSPRChangePasswordSvc\t4", "SSPRChangePasswordSvc\t1"));
+            try
+            {
+                Assert.False(client.IsNTServiceRunning());
+            }
+            finally
+            {
+                File.WriteAllText(file, data);
+            }
         }
 
         [Fact]
