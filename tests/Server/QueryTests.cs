@@ -36,7 +36,7 @@ namespace Tests.Server
         public void TrustedDomainsAndNTService()
         {
             PasswordReset client = Server.Client();
-            Assert.Contains("sales.example.com", client.GetTrustedDomains());
+            Assert.Equal(new[] { "CORP", "SALES" }, client.GetTrustedDomains());
             Assert.True(client.IsNTServiceRunning());
 
             // The stand-in's service table says stopped (1) instead of running (4).

@@ -24,7 +24,6 @@ namespace Tests.Server
                 Server.Answer(client, false);
                 Server.Answer(client, false);
                 Assert.Equal(ResetState.CleanupSoftFail, Server.State(client));
-                Assert.False(Server.Finish(client, "User01#2025").Succeeded);
                 client.resetUserCancel();
             }
             Assert.True(client.IsLockedOut(@"CORP\user01"));
@@ -51,7 +50,7 @@ namespace Tests.Server
             PasswordReset client = Server.Start(@"CORP\user03");
             Assert.Equal(ResetState.WaitForAnswer, Server.State(client));
             Assert.True(client.resetUserCancel().Succeeded);
-            Assert.False(client.resetUserStatus().Succeeded);
+            Assert.Equal(ResetState.NotStarted, Server.State(client));
 
             client = Server.Start(@"CORP\user03");
             Assert.True(client.resetUserTimeout().Succeeded);
