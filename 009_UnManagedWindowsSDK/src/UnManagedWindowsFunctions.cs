@@ -91,11 +91,11 @@ namespace UnManagedWindowsSDK
         static extern int GetLastError();
 
         [DllImport("advapi32.dll")]
-        static extern int LookupAccountSid(StringBuilder lpSystemName, int pSid, StringBuilder lpName, ref uint cchName,
+        static extern int LookupAccountSid(StringBuilder lpSystemName, IntPtr pSid, StringBuilder lpName, ref uint cchName,
                                             StringBuilder lpDomain, ref uint cchRefDomain, ref int peUse);
 
         [DllImport("advapi32.dll")]
-        static extern int ConvertStringSidToSid(StringBuilder lpSid, ref int lptSid);
+        static extern int ConvertStringSidToSid(StringBuilder lpSid, ref IntPtr lptSid);
 
         [DllImport("advapi32.dll")]
         static extern int CreateWellKnownSid(int well_known_sid_type, byte[] domainSid, byte[] pSid,
@@ -352,12 +352,12 @@ namespace UnManagedWindowsSDK
                 IntPtr hScm = OpenSCManager(null, null, SC_DESIRED_ACCESS);
 
                 // A zero handle means OpenSCManager failed.
-                if (0 == hScm.ToInt32())
+                if (IntPtr.Zero == hScm)
                     break;
 
                 IntPtr hSvr = OpenService(hScm, SSPR_SERVICE_NAME, SC_DESIRED_ACCESS);
 
-                if (0 != hSvr.ToInt32())
+                if (IntPtr.Zero != hSvr)
                 {
                     // The capacity is the length plus one so the marshaled buffer can hold the
                     // terminating null.
@@ -435,12 +435,12 @@ namespace UnManagedWindowsSDK
             bool bRet = false;
             IntPtr hScm = OpenSCManager(null, null, SC_DESIRED_ACCESS);
 
-            if (0 == hScm.ToInt32())
+            if (IntPtr.Zero == hScm)
                 return bRet;
 
             IntPtr hSvr = OpenService(hScm, SSPR_SERVICE_NAME, SC_DESIRED_ACCESS);
 
-            if (0 != hSvr.ToInt32())
+            if (IntPtr.Zero != hSvr)
             {
                 //stop the service
                 ServiceStatus theStatus = new ServiceStatus();
@@ -540,7 +540,7 @@ namespace UnManagedWindowsSDK
             //first convert the given string into psid			
             StringBuilder strStringSid = new StringBuilder(strSid, strSid.Length + 1);
 
-            int ptrPSid = 0;
+            IntPtr ptrPSid = IntPtr.Zero;
             int cRetConvert = ConvertStringSidToSid(strStringSid, ref ptrPSid);
 
             //if this function fails then there should be some pinvoke problem
@@ -817,8 +817,8 @@ namespace UnManagedWindowsSDK
             // one item must come back before it is read.
             if (hResult == NO_ERROR && Marshal.ReadInt32(pResult) == cNames)
             {
-                // The items pointer is read DWORD_SIZE bytes past the count.
-                IntPtr ipItemFirst = Marshal.ReadIntPtr(new IntPtr(pResult.ToInt32() +  DWORD_SIZE));
+                // The items pointer follows the count at pointer alignment, IntPtr.Size bytes in.
+                IntPtr ipItemFirst = Marshal.ReadIntPtr(new IntPtr(pResult.ToInt64() + IntPtr.Size));
                 DS_NAME_RESULT_ITEM item = (DS_NAME_RESULT_ITEM)Marshal.PtrToStructure(ipItemFirst, typeof(DS_NAME_RESULT_ITEM));
 
                 // A per-item status other than success leaves strNtName empty.
