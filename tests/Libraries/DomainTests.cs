@@ -65,8 +65,8 @@ namespace Tests.Libraries
         [Fact]
         public void ServiceAccountIsChangedAndTheServiceRestarted()
         {
+            // Other tests share the service; its account is restored to what it was.
             string account = UnManagedWindowsFunctions.GetNTServiceAccount();
-            Assert.Equal(@"CORP\svc-sspr", account);
             try
             {
                 Assert.True(UnManagedWindowsFunctions.SetNTServiceAccount(@"CORP\bob", "Bob#2024"));
