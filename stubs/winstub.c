@@ -626,10 +626,8 @@ int QueryServiceConfig(void *svc, struct service_config *cfg, int size, int *nee
     if (size < *needed || !cfg) { unlock(); return fail(ERROR_INSUFFICIENT_BUFFER); }
     memset(cfg, 0, sizeof *cfg);
     cfg->type = 0x10; cfg->start = 2; cfg->error = 1; /* own process, auto start, normal */
-    /* The strings stay in this thread's buffer until its next call, not in the caller's buffer:
-     * GetNTServiceAccount frees its buffer before it reads the name. */
-    static __thread char strings[2 * S + 2];
-    cursor = strings;
+    /* The strings follow the structure in the caller's buffer, as Windows places them. */
+    cursor = (char *)(cfg + 1);
     cfg->start_name = put_a(s->account);
     cfg->display = put_a(s->name);
     unlock();

@@ -415,13 +415,13 @@ namespace UnManagedWindowsSDK
 
             QUERY_SERVICE_CONFIG infoStruct = (QUERY_SERVICE_CONFIG)Marshal.PtrToStructure(ifoAlloc, typeof(QUERY_SERVICE_CONFIG));
 
+            // A null start name is reported as "Local System". The name is read before the
+            // buffer that holds it is freed.
+            string strAccount = (IntPtr.Zero == infoStruct.ServiceStartName) ? "Local System" : Marshal.PtrToStringAnsi(infoStruct.ServiceStartName);
+
             Marshal.FreeHGlobal(ifoAlloc);
 
-            // A null start name is reported as "Local System".
-            if (IntPtr.Zero == infoStruct.ServiceStartName)
-                return "Local System";
-
-            return Marshal.PtrToStringAnsi(infoStruct.ServiceStartName);
+            return strAccount;
         }
         #endregion
 
