@@ -91,11 +91,11 @@ namespace UnManagedWindowsSDK
         static extern int GetLastError();
 
         [DllImport("advapi32.dll")]
-        static extern int LookupAccountSid(StringBuilder lpSystemName, int pSid, StringBuilder lpName, ref uint cchName,
+        static extern int LookupAccountSid(StringBuilder lpSystemName, IntPtr pSid, StringBuilder lpName, ref uint cchName,
                                             StringBuilder lpDomain, ref uint cchRefDomain, ref int peUse);
 
         [DllImport("advapi32.dll")]
-        static extern int ConvertStringSidToSid(StringBuilder lpSid, ref int lptSid);
+        static extern int ConvertStringSidToSid(StringBuilder lpSid, ref IntPtr lptSid);
 
         [DllImport("advapi32.dll")]
         static extern int CreateWellKnownSid(int well_known_sid_type, byte[] domainSid, byte[] pSid,
@@ -106,6 +106,9 @@ namespace UnManagedWindowsSDK
 
         [DllImport("Netapi32.Dll")]
         static extern int NetUserGetInfo(IntPtr szServer, IntPtr szName, int nLevel, ref IntPtr oInfo);
+
+        [DllImport("Netapi32.Dll")]
+        static extern int NetUserSetInfo(IntPtr szServer, IntPtr szName, int nLevel, IntPtr pInfo, IntPtr pParmErr);
 
         [DllImport("Netapi32.Dll")]
         static extern int NetApiBufferFree(IntPtr pBuffer);
@@ -352,12 +355,12 @@ namespace UnManagedWindowsSDK
                 IntPtr hScm = OpenSCManager(null, null, SC_DESIRED_ACCESS);
 
                 // A zero handle means OpenSCManager failed.
-                if (0 == hScm.ToInt32())
+                if (IntPtr.Zero == hScm)
                     break;
 
                 IntPtr hSvr = OpenService(hScm, SSPR_SERVICE_NAME, SC_DESIRED_ACCESS);
 
-                if (0 != hSvr.ToInt32())
+                if (IntPtr.Zero != hSvr)
                 {
                     // The capacity is the length plus one so the marshaled buffer can hold the
                     // terminating null.
@@ -415,13 +418,13 @@ namespace UnManagedWindowsSDK
 
             QUERY_SERVICE_CONFIG infoStruct = (QUERY_SERVICE_CONFIG)Marshal.PtrToStructure(ifoAlloc, typeof(QUERY_SERVICE_CONFIG));
 
+            // A null start name is reported as "Local System". The name is read before the
+            // buffer that holds it is freed.
+            string strAccount = (IntPtr.Zero == infoStruct.ServiceStartName) ? "Local System" : Marshal.PtrToStringAnsi(infoStruct.ServiceStartName);
+
             Marshal.FreeHGlobal(ifoAlloc);
 
-            // A null start name is reported as "Local System".
-            if (IntPtr.Zero == infoStruct.ServiceStartName)
-                return "Local System";
-
-            return Marshal.PtrToStringAnsi(infoStruct.ServiceStartName);
+            return strAccount;
         }
         #endregion
 
@@ -435,12 +438,12 @@ namespace UnManagedWindowsSDK
             bool bRet = false;
             IntPtr hScm = OpenSCManager(null, null, SC_DESIRED_ACCESS);
 
-            if (0 == hScm.ToInt32())
+            if (IntPtr.Zero == hScm)
                 return bRet;
 
             IntPtr hSvr = OpenService(hScm, SSPR_SERVICE_NAME, SC_DESIRED_ACCESS);
 
-            if (0 != hSvr.ToInt32())
+            if (IntPtr.Zero != hSvr)
             {
                 //stop the service
                 ServiceStatus theStatus = new ServiceStatus();
@@ -479,6 +482,120 @@ namespace UnManagedWindowsSDK
             CloseServiceHandle(hScm);
 
             return bRet;
+        }
+        #endregion
+
+        #region SetUserInfo
+        private const int UF_LOCKOUT = 0x0010;
+        private const int SERVICE_RUNNING = 4;
+
+        /// <summary>
+        /// Sets the password of the user ("DOMAIN\name" or a name in the machine's domain) at the
+        /// domain controller. Returns the network management status: 0 on success, for example
+        /// 2245 (NERR_PasswordTooShort) when the domain's password policy refuses the password.
+        /// </summary>
+        public static int SetUserPassword(string szUserName, string szPassword)
+        {
+            // USER_INFO_1003 holds only the pointer to the password.
+            IntPtr pPassword = Marshal.StringToHGlobalUni(szPassword == null ? "" : szPassword);
+            IntPtr pInfo = Marshal.AllocHGlobal(IntPtr.Size);
+            Marshal.WriteIntPtr(pInfo, pPassword);
+
+            int nRet = SetUserInfo(szUserName, 1003, pInfo);
+
+            Marshal.FreeHGlobal(pInfo);
+            Marshal.FreeHGlobal(pPassword);
+            return nRet;
+        }
+
+        /// <summary>
+        /// Unlocks the user's account: reads its flags (level 20) and writes them back without
+        /// UF_LOCKOUT (USER_INFO_1008). Returns the network management status.
+        /// </summary>
+        public static int UnlockUserAccount(string szUserName)
+        {
+            string szName = szUserName;
+            IntPtr server = GetUserServer(ref szName);
+            IntPtr namePtr = Marshal.StringToHGlobalUni(szName);
+            IntPtr pBuffer = IntPtr.Zero;
+
+            int nRet = NetUserGetInfo(server, namePtr, 20, ref pBuffer);
+
+            Marshal.FreeHGlobal(server);
+            Marshal.FreeHGlobal(namePtr);
+
+            if (NERR_SUCCESS != nRet)
+                return nRet;
+
+            USER_INFO_20 user = (USER_INFO_20)Marshal.PtrToStructure(pBuffer, typeof(USER_INFO_20));
+            NetApiBufferFree(pBuffer);
+
+            IntPtr pInfo = Marshal.AllocHGlobal(DWORD_SIZE);
+            Marshal.WriteInt32(pInfo, user.Flags & ~UF_LOCKOUT);
+            nRet = SetUserInfo(szUserName, 1008, pInfo);
+            Marshal.FreeHGlobal(pInfo);
+            return nRet;
+        }
+
+        /// <summary>
+        /// Returns whether the password-change service is running; false when it cannot be
+        /// opened or queried.
+        /// </summary>
+        public static bool IsNTServiceRunning()
+        {
+            IntPtr hScm = OpenSCManager(null, null, SC_DESIRED_ACCESS);
+            if (IntPtr.Zero == hScm)
+                return false;
+
+            bool bRunning = false;
+            IntPtr hSvr = OpenService(hScm, SSPR_SERVICE_NAME, SC_DESIRED_ACCESS);
+            if (IntPtr.Zero != hSvr)
+            {
+                ServiceStatus theStatus = new ServiceStatus();
+                int junk = 0;
+                bRunning = QueryServiceStatusEx(hSvr, SC_STATUS_PROCESS_INFO, ref theStatus, Marshal.SizeOf(theStatus), ref junk)
+                    && SERVICE_RUNNING == theStatus.dwCurrentState;
+                CloseServiceHandle(hSvr);
+            }
+            CloseServiceHandle(hScm);
+            return bRunning;
+        }
+
+        private static int SetUserInfo(string szUserName, int nLevel, IntPtr pInfo)
+        {
+            string szName = szUserName;
+            IntPtr server = GetUserServer(ref szName);
+            IntPtr namePtr = Marshal.StringToHGlobalUni(szName);
+
+            int nRet = NetUserSetInfo(server, namePtr, nLevel, pInfo, IntPtr.Zero);
+
+            Marshal.FreeHGlobal(server);
+            Marshal.FreeHGlobal(namePtr);
+            return nRet;
+        }
+
+        /// <summary>
+        /// Returns the name of the controller of the user's domain (to be freed with FreeHGlobal,
+        /// zero when none is found) and leaves the name without its domain in szUserName.
+        /// </summary>
+        private static IntPtr GetUserServer(ref string szUserName)
+        {
+            IntPtr domainPtr = IntPtr.Zero;
+            if (-1 != szUserName.IndexOf('\\'))
+            {
+                domainPtr = Marshal.StringToHGlobalUni(szUserName.Split('\\')[0]);
+                szUserName = szUserName.Split('\\')[1];
+            }
+
+            IntPtr dcPtr = IntPtr.Zero;
+            int nRet = NetGetDCName(IntPtr.Zero, domainPtr, ref dcPtr);
+            Marshal.FreeHGlobal(domainPtr);
+            if (NERR_SUCCESS != nRet)
+                return IntPtr.Zero;
+
+            IntPtr server = Marshal.StringToHGlobalUni(Marshal.PtrToStringUni(dcPtr));
+            NetApiBufferFree(dcPtr);
+            return server;
         }
         #endregion
 
@@ -540,7 +657,7 @@ namespace UnManagedWindowsSDK
             //first convert the given string into psid			
             StringBuilder strStringSid = new StringBuilder(strSid, strSid.Length + 1);
 
-            int ptrPSid = 0;
+            IntPtr ptrPSid = IntPtr.Zero;
             int cRetConvert = ConvertStringSidToSid(strStringSid, ref ptrPSid);
 
             //if this function fails then there should be some pinvoke problem
@@ -817,8 +934,8 @@ namespace UnManagedWindowsSDK
             // one item must come back before it is read.
             if (hResult == NO_ERROR && Marshal.ReadInt32(pResult) == cNames)
             {
-                // The items pointer is read DWORD_SIZE bytes past the count.
-                IntPtr ipItemFirst = Marshal.ReadIntPtr(new IntPtr(pResult.ToInt32() +  DWORD_SIZE));
+                // The items pointer follows the count at pointer alignment, IntPtr.Size bytes in.
+                IntPtr ipItemFirst = Marshal.ReadIntPtr(new IntPtr(pResult.ToInt64() + IntPtr.Size));
                 DS_NAME_RESULT_ITEM item = (DS_NAME_RESULT_ITEM)Marshal.PtrToStructure(ipItemFirst, typeof(DS_NAME_RESULT_ITEM));
 
                 // A per-item status other than success leaves strNtName empty.
