@@ -172,24 +172,25 @@ namespace Tests.Sites
             editor = Post("excludedUsersEditor.aspx", editor, "ckShowUsers", "on", "__EVENTTARGET", "ckShowUsers");
             found = List(editor, "lbACL").Select(o => o.Value).ToList();
             Assert.Contains("G:CORP\\Helpdesk", found);
-            string dave = found.Single(v => v.StartsWith("U:SALES\\") && v.Contains("Dave"));
+            string erin = found.Single(v => v.StartsWith("U:SALES\\") && v.Contains("Erin"));
 
             // The editor's OK and the settings page's script append the entries to the hidden field.
             string html = Get("settings.aspx");
             string excluded = Value(html, "ExcludedUsers_value");
-            Assert.False(CallReset("IsExcluded", "<user>CORP\\bob</user>") == "true");
+            Assert.Equal("false", CallReset("IsExcluded", "<user>CORP\\bob</user>"));
+            Assert.Equal("false", CallReset("IsExcluded", "<user>SALES\\erin</user>"));
             try
             {
-                string added = string.Join(",", new[] { excluded, "G:CORP\\Helpdesk", dave }.Where(e => e != ""));
+                string added = string.Join(",", new[] { excluded, "G:CORP\\Helpdesk", erin }.Where(e => e != ""));
                 string result = Post("settings.aspx", html, "ExcludedUsers_value", added, P + "btSubmit", "Submit");
                 Assert.Equal("The settings were saved.", Message(result));
                 List<Option> shown = List(Get("settings.aspx"), "lbExcludedUsers");
                 Assert.Contains(shown, o => o.Text == "CORP\\Helpdesk" && o.Value == "G:CORP\\Helpdesk");
-                Assert.Contains(shown, o => o.Value == dave && o.Text == dave.Substring(2));
+                Assert.Contains(shown, o => o.Value == erin && o.Text == erin.Substring(2));
 
                 Assert.Equal("true", CallReset("IsExcluded", "<user>CORP\\bob</user>"));
-                Assert.Equal("true", CallReset("IsExcluded", "<user>SALES\\dave</user>"));
-                Assert.Equal("false", CallReset("IsExcluded", "<user>CORP\\alice</user>"));
+                Assert.Equal("true", CallReset("IsExcluded", "<user>SALES\\erin</user>"));
+                Assert.Equal("false", CallReset("IsExcluded", "<user>CORP\\carol</user>"));
             }
             finally
             {
