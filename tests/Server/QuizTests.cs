@@ -29,6 +29,7 @@ namespace Tests.Server
             Assert.True(client.IsLockedOut(@"CORP\user01"));
             Assert.NotNull(syslog.WaitFor(@"User 'CORP\user01' has been locked out!"));
             Assert.NotNull(mail.WaitFor(@"CORP\user01 failed a password reset"));
+            Assert.NotNull(mail.WaitFor(@"CORP\user01 is locked out"));
         }
 
         [Fact]

@@ -730,6 +730,7 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
                         user.UserLockoutTime = DateTime.MaxValue;
                     }
 
+                    AlertAdmin_Lockout();
                     user.UserLockoutCount = 0;
                 }
 
