@@ -12,6 +12,13 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     [XmlInclude(typeof(ValidatorInfoRequest))]
     [XmlInclude(typeof(SystemConfigurationInfoRequest))]
     [XmlInclude(typeof(EnrollmentsInfoRequest))]
+    [XmlInclude(typeof(ParametersInfoRequest))]
+    [XmlInclude(typeof(ModifyServiceParametersRequest))]
+    [XmlInclude(typeof(AclInfoRequest))]
+    [XmlInclude(typeof(AddQuestionAclRequest))]
+    [XmlInclude(typeof(QuestionsInfoRequest))]
+    [XmlInclude(typeof(AddQuestionRequest))]
+    [XmlInclude(typeof(ModifyQuestionRequest))]
     public abstract class ManagementRequest
     {
         public abstract RequestResult Execute();
@@ -26,6 +33,8 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     [XmlInclude(typeof(List<EnrollmentSessionData>))]
     [XmlInclude(typeof(SystemConfiguration))]
     [XmlInclude(typeof(ResetServiceParameters))]
+    [XmlInclude(typeof(List<SSPRAcl>))]
+    [XmlInclude(typeof(List<SystemQuestion>))]
     public class RequestResult
     {
         private bool m_bSucceeded = true;
