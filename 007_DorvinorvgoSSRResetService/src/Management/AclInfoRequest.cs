@@ -180,7 +180,7 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     public class AddQuestionAclRequest : ManagementRequest
     {
         private string m_szGUID = string.Empty;
-        private SSPRAcl[] m_oAcl = new SSPRAcl[0];
+        private List<SSPRAcl> m_oAcl = new List<SSPRAcl>();
 
         public string GUID
         {
@@ -188,7 +188,7 @@ namespace Dorvinor.vgoSSR.ResetService.Management
             set { m_szGUID = value; }
         }
 
-        public SSPRAcl[] Acl
+        public List<SSPRAcl> Acl
         {
             get { return m_oAcl; }
             set { m_oAcl = value; }
