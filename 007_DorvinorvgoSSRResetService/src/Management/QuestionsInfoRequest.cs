@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using System.Xml.Serialization;
+
+namespace Dorvinor.vgoSSR.ResetService.Management
+{
+    /// <summary>
+    /// Management request that returns the system questions its criteria select.
+    /// </summary>
+    public class QuestionsInfoRequest : ManagementRequest
+    {
+        private QuestionSearchCriteria m_criteria;
+
+        [XmlElement("SearchByRequired", typeof(QuestionSearchByRequired))]
+        public QuestionSearchCriteria Criteria
+        {
+            get { return m_criteria; }
+            set { m_criteria = value; }
+        }
+
+        public override RequestResult Execute()
+        {
+            return new RequestResult(m_criteria.search());
+        }
+    }
+
+    /// <summary>
+    /// Base type of the question searches of QuestionsInfoRequest.
+    /// </summary>
+    public abstract class QuestionSearchCriteria
+    {
+        public abstract List<SystemQuestion> search();
+    }
+
+    /// <summary>
+    /// The neutral questions (every status) that are, or are not, required.
+    /// </summary>
+    public class QuestionSearchByRequired : QuestionSearchCriteria
+    {
+        private bool m_bRequired;
+
+        public bool Required
+        {
+            get { return m_bRequired; }
+            set { m_bRequired = value; }
+        }
+
+        public override List<SystemQuestion> search()
+        {
+            List<SystemQuestion> questions = new List<SystemQuestion>();
+            foreach (SystemQuestion question in Service.getResetService().questionList)
+            {
+                if (question.Language == string.Empty && question.Required == m_bRequired)
+                {
+                    questions.Add(question);
+                }
+            }
+            return questions;
+        }
+    }
+}
