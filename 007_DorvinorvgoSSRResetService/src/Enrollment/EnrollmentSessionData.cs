@@ -10,7 +10,9 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
     {
         Invalid,
         InterviewComplete,
-        Finished_Enrolled
+        Finished_Enrolled,
+        InterviewInProgress,
+        Cancelled
     }
 
     /// <summary>

@@ -12,6 +12,8 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     [XmlInclude(typeof(ValidatorInfoRequest))]
     [XmlInclude(typeof(SystemConfigurationInfoRequest))]
     [XmlInclude(typeof(EnrollmentsInfoRequest))]
+    [XmlInclude(typeof(ParametersInfoRequest))]
+    [XmlInclude(typeof(QuestionsInfoRequest))]
     public abstract class ManagementRequest
     {
         public abstract RequestResult Execute();
@@ -26,6 +28,7 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     [XmlInclude(typeof(List<EnrollmentSessionData>))]
     [XmlInclude(typeof(SystemConfiguration))]
     [XmlInclude(typeof(ResetServiceParameters))]
+    [XmlInclude(typeof(List<SystemQuestion>))]
     public class RequestResult
     {
         private bool m_bSucceeded = true;

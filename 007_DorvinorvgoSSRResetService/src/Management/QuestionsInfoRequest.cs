@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
@@ -11,6 +12,7 @@ namespace Dorvinor.vgoSSR.ResetService.Management
         private QuestionSearchCriteria m_criteria;
 
         [XmlElement("SearchByRequired", typeof(QuestionSearchByRequired))]
+        [XmlElement("SearchByGuid", typeof(QuestionSearchByGuid))]
         public QuestionSearchCriteria Criteria
         {
             get { return m_criteria; }
@@ -55,6 +57,25 @@ namespace Dorvinor.vgoSSR.ResetService.Management
                 }
             }
             return questions;
+        }
+    }
+
+    /// <summary>
+    /// The question with the GUID, in every language.
+    /// </summary>
+    public class QuestionSearchByGuid : QuestionSearchCriteria
+    {
+        private Guid m_guid;
+
+        public Guid GUID
+        {
+            get { return m_guid; }
+            set { m_guid = value; }
+        }
+
+        public override List<SystemQuestion> search()
+        {
+            return Service.getResetService().questionList.FindAll(delegate(SystemQuestion question) { return question.GUID == m_guid; });
         }
     }
 }
