@@ -201,12 +201,15 @@ namespace Tests.Sites
                 Assert.Contains("Was ist Ihre Lieblingsfarbe?", Text);
                 Answer("green");
                 Answer("Rome");
-                Post("btOptionalFinish");
+                Post("btOptionalNext");
+                Answer("rex");
+                Assert.Contains("What is your favourite food?", Text);
+                Post("btSkipAll", "txtAnswer", "", "txtConfirm", "");
                 Assert.Contains("Thank you.", Text);
 
                 User root = StoredRoot();
                 Assert.Equal("de", root.Language);
-                Assert.Equal(new[] { new Guid("11111111-1111-1111-1111-111111111111"), new Guid("22222222-2222-2222-2222-222222222222") },
+                Assert.Equal(new[] { new Guid("11111111-1111-1111-1111-111111111111"), new Guid("22222222-2222-2222-2222-222222222222"), new Guid("33333333-3333-3333-3333-333333333333") },
                     root.AnswerList.Select(a => a.SystemQuestionGUID).OrderBy(g => g).ToArray());
             }
         }
