@@ -41,10 +41,19 @@ namespace Dorvinor.vgoSSR.PasswordResetService
             return ExecuteRequest(request);
         }
 
+        /// <summary>
+        /// The neutral questions a request selects: the enrolment site counts each question once,
+        /// so the translations are left out.
+        /// </summary>
         [WebMethod(Description = "Returns the system questions a request selects.", EnableSession = true)]
         public RequestResult SearchForQuestions(QuestionsInfoRequest request)
         {
-            return ExecuteRequest(request);
+            RequestResult result = ExecuteRequest(request);
+            if (result.Succeeded)
+            {
+                ((List<SystemQuestion>)result.Item).RemoveAll(delegate(SystemQuestion question) { return question.Language != string.Empty; });
+            }
+            return result;
         }
 
         [WebMethod(Description = "Returns whether a user is enrolled.", EnableSession = true)]

@@ -61,7 +61,7 @@ namespace Tests.Server
                     new XElement("QuestionAcl", new XElement("GUID", "33333333-3333-3333-3333-333333333333"), new XElement("Domain", "CORP"),
                         new XElement("Description", "Staff"), new XElement("SecurityType", "Group"), new XElement("AceType", "Deny")),
                     new XElement("QuestionAcl", new XElement("GUID", "44444444-4444-4444-4444-444444444444"), new XElement("Domain", "CORP"),
-                        new XElement("Description", "Site Account"), new XElement("Sid", RootEnrolment.RootSid), new XElement("SecurityType", "User"), new XElement("AceType", "Allow"))));
+                        new XElement("Description", "Site Account"), new XElement("SecurityType", "User"), new XElement("AceType", "Allow"))));
                 Enrollment client = Start();
                 EnrollmentInterviewParameters parameters = (EnrollmentInterviewParameters)client.GetInterviewParameters().Item;
                 Assert.Equal("", parameters.ConnectorName);

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.DirectoryServices;
 
 using SSPRHelper;
 using UnManagedWindowsSDK;
+
+using Dorvinor.vgoSSR.ResetService.Management;
 
 namespace Dorvinor.vgoSSR.ResetService.Enrollment
 {
@@ -224,9 +225,7 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
         private void SetupQuestions()
         {
             SystemQuestionList questionList = Service.getResetService().questionList;
-            DataSets.QuestionsDataSet oAcl = new DataSets.QuestionsDataSet();
-            new StorageInterface.CPresistenceStorage().Read(oAcl);
-            List<string> groups = null;
+            List<string> names = null;
             List<SystemQuestion> optional = new List<SystemQuestion>();
 
             foreach (SystemQuestion neutral in questionList)
@@ -235,21 +234,16 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
                 {
                     continue;
                 }
-                List<DataRow> entries = new List<DataRow>();
-                foreach (DataRow entry in oAcl.QuestionAcl.Rows)
+                AclSearchByGuid aclSearch = new AclSearchByGuid();
+                aclSearch.GUID = neutral.GUID;
+                List<SSPRAcl> acl = aclSearch.search();
+                if (acl.Count > 0)
                 {
-                    if ((Guid)entry["GUID"] == neutral.GUID)
+                    if (names == null)
                     {
-                        entries.Add(entry);
+                        names = GetUserNames();
                     }
-                }
-                if (entries.Count > 0)
-                {
-                    if (groups == null)
-                    {
-                        groups = GetUserGroups();
-                    }
-                    if (!AclAllows(entries, groups))
+                    if (!AclAllows(acl, names))
                     {
                         continue;
                     }
@@ -278,18 +272,16 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
 
         /// <summary>
         /// A Deny entry naming the user or one of the user's groups denies the question; when there
-        /// are Allow entries, one of them must name the user or a group. Users are named by SID,
-        /// groups by "DOMAIN\name".
+        /// are Allow entries, one of them must name the user or a group.
         /// </summary>
-        private bool AclAllows(List<DataRow> entries, List<string> groups)
+        private bool AclAllows(List<SSPRAcl> acl, List<string> names)
         {
             bool bHasAllow = false;
             bool bAllowed = false;
-            foreach (DataRow entry in entries)
+            foreach (SSPRAcl entry in acl)
             {
-                bool bMatches = (entry["Sid"] as string) == m_oUser.SID ||
-                    groups.Contains((entry["Domain"] + "\\" + entry["Description"]).ToUpper());
-                if ((entry["AceType"] as string) == "Deny")
+                bool bMatches = names.Contains((entry.Domain + "\\" + entry.Description).ToUpper());
+                if (entry.AceType == AceType.Deny)
                 {
                     if (bMatches)
                     {
@@ -306,35 +298,38 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
         }
 
         /// <summary>
-        /// The user's groups, "DOMAIN\NAME" in upper case, from the memberOf of the user's entry
-        /// at the domain controller; none when the directory cannot be read.
+        /// The names an ACL entry may name the user by, "DOMAIN\NAME" in upper case: the user's
+        /// full name (the directory cn) and the groups of its memberOf at the domain controller
+        /// (none when the directory cannot be read).
         /// </summary>
-        private List<string> GetUserGroups()
+        private List<string> GetUserNames()
         {
-            List<string> groups = new List<string>();
+            List<string> names = new List<string>();
             try
             {
                 string szAccount = UnManagedWindowsFunctions.GetAccountName(m_oUser.SID);
                 string szDomain = szAccount.Split('\\')[0].ToUpper();
+                string szFullName = UnManagedWindowsFunctions.GetFullUserName(szAccount);
+                names.Add((szDomain + "\\" + szFullName).ToUpper());
                 string szController = BaseDomainObjectEnumerator.GetDomainController(szDomain);
                 szController = szController.Substring(szController.LastIndexOf("\\") + 1);
 
                 DirectorySearcher searcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + szController));
-                searcher.Filter = string.Format("(cn={0})", UnManagedWindowsFunctions.GetFullUserName(szAccount));
+                searcher.Filter = string.Format("(cn={0})", szFullName);
                 searcher.PropertiesToLoad.Add("memberOf");
                 SearchResult result = searcher.FindOne();
                 if (result != null)
                 {
                     foreach (string szGroup in result.Properties["memberOf"])
                     {
-                        groups.Add((szDomain + "\\" + szGroup.Split(',')[0].Substring(3)).ToUpper());
+                        names.Add((szDomain + "\\" + szGroup.Split(',')[0].Substring(3)).ToUpper());
                     }
                 }
             }
             catch (Exception)
             {
             }
-            return groups;
+            return names;
         }
     }
 }

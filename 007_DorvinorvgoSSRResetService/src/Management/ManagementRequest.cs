@@ -13,7 +13,12 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     [XmlInclude(typeof(SystemConfigurationInfoRequest))]
     [XmlInclude(typeof(EnrollmentsInfoRequest))]
     [XmlInclude(typeof(ParametersInfoRequest))]
+    [XmlInclude(typeof(ModifyServiceParametersRequest))]
+    [XmlInclude(typeof(AclInfoRequest))]
+    [XmlInclude(typeof(AddQuestionAclRequest))]
     [XmlInclude(typeof(QuestionsInfoRequest))]
+    [XmlInclude(typeof(AddQuestionRequest))]
+    [XmlInclude(typeof(ModifyQuestionRequest))]
     public abstract class ManagementRequest
     {
         public abstract RequestResult Execute();
@@ -28,6 +33,7 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     [XmlInclude(typeof(List<EnrollmentSessionData>))]
     [XmlInclude(typeof(SystemConfiguration))]
     [XmlInclude(typeof(ResetServiceParameters))]
+    [XmlInclude(typeof(List<SSPRAcl>))]
     [XmlInclude(typeof(List<SystemQuestion>))]
     public class RequestResult
     {
