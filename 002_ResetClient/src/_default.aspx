@@ -101,7 +101,7 @@
     <p>You may close this window.</p>
 </asp:Panel>
 
-<p class="version"><asp:Label id="labelVersion" runat="server"><%= Dorvinor.vgoSSR.SSPRResources.Branding.ProductName %> <%= Dorvinor.vgoSSR.SSPRResources.Branding.Version %></asp:Label></p>
+<p class="version"><asp:Label id="labelVersion" runat="server"><%= Dorvinor.vgoSSR.SSPRResources.Branding.ProductName %>, version <%= Dorvinor.vgoSSR.SSPRResources.Branding.Version %></asp:Label></p>
 </form>
 </body>
 </html>
