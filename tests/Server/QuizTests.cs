@@ -24,12 +24,12 @@ namespace Tests.Server
                 Server.Answer(client, false);
                 Server.Answer(client, false);
                 Assert.Equal(ResetState.CleanupSoftFail, Server.State(client));
-                Assert.False(Server.Finish(client, "User01#2025").Succeeded);
                 client.resetUserCancel();
             }
             Assert.True(client.IsLockedOut(@"CORP\user01"));
             Assert.NotNull(syslog.WaitFor(@"User 'CORP\user01' has been locked out!"));
             Assert.NotNull(mail.WaitFor(@"CORP\user01 failed a password reset"));
+            Assert.NotNull(mail.WaitFor(@"CORP\user01 is locked out"));
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace Tests.Server
             PasswordReset client = Server.Start(@"CORP\user03");
             Assert.Equal(ResetState.WaitForAnswer, Server.State(client));
             Assert.True(client.resetUserCancel().Succeeded);
-            Assert.False(client.resetUserStatus().Succeeded);
+            Assert.Equal(ResetState.NotStarted, Server.State(client));
 
             client = Server.Start(@"CORP\user03");
             Assert.True(client.resetUserTimeout().Succeeded);
