@@ -202,10 +202,22 @@ namespace Tests.Sites
         [Fact]
         public void UnlockOnlyUnlocksTheAccount()
         {
-            Browser browser = PassQuiz("carol");
-            browser.Post("btNext", "ResetOrUnlock", "rbUnlockAccount");
-            Assert.Contains("Your account was unlocked.", browser.Html);
-            Assert.True(Server.Server.LogonUser("CORP", "carol", "Carol#2024"));
+            // user03 locked out in the stand-in domain's data (UF_LOCKOUT), put back after.
+            string file = Environment.GetEnvironmentVariable("SSPR_DOMAIN_DATA");
+            string data = File.ReadAllText(file);
+            File.WriteAllText(file, data.Replace("user03\t1113\t0x0201", "user03\t1113\t0x0211"));
+            try
+            {
+                Assert.False(Server.Server.LogonUser("CORP", "user03", "User03#2024"));
+                Browser browser = PassQuiz("user03");
+                browser.Post("btNext", "ResetOrUnlock", "rbUnlockAccount");
+                Assert.Contains("Your account was unlocked.", browser.Html);
+                Assert.True(Server.Server.LogonUser("CORP", "user03", "User03#2024"));
+            }
+            finally
+            {
+                File.WriteAllText(file, data);
+            }
         }
 
         [Fact]
