@@ -73,6 +73,10 @@ namespace ManagementClient
 			// posted values through view state, and m_oParams stays null.
 			if (! IsPostBack)
 				DisplaySystemParameters();
+			else
+				// A registered hidden field lasts one response: the posted list is carried on, so a
+				// postback refused by the validators does not lose it.
+				this.Page.RegisterHiddenField("ExcludedUsers_value", Request.Form["ExcludedUsers_value"]);
 		}
 
 		/// <summary>

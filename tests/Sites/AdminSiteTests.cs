@@ -131,13 +131,27 @@ namespace Tests.Sites
             string success = Value(html, P + "txtSuccess");
             Assert.Matches("^-?[0-9]+$", success);
 
-            string result = Post("settings.aspx", html, P + "txtSuccess", "ten", P + "btSubmit", "Submit");
-            Assert.Equal("Enter a number for the authentication success level.", Message(result));
+            string excluded = Value(html, "ExcludedUsers_value");
+            Assert.NotEqual("", excluded);
 
-            result = Post("settings.aspx", html, P + "txtUserEmailFormat", "([a-z]+@corp", P + "btSubmit", "Submit");
+            string result = Post("settings.aspx", html, P + "txtUserEmailFormat", "([a-z]+@corp", P + "btSubmit", "Submit");
             Assert.StartsWith("The regular expression is not valid.", Message(result));
 
+            result = Post("settings.aspx", html, P + "txtSuccess", "ten", P + "btSubmit", "Submit");
+            Assert.Equal("Enter a number for the authentication success level.", Message(result));
             Assert.Equal(success, Value(Get("settings.aspx"), P + "txtSuccess"));
+
+            // Corrected on the refused page and saved: the excluded users are kept.
+            try
+            {
+                result = Post("settings.aspx", result, P + "txtSuccess", success, P + "btSubmit", "Submit");
+                Assert.Equal("The settings were saved.", Message(result));
+                Assert.Equal(excluded, Value(Get("settings.aspx"), "ExcludedUsers_value"));
+            }
+            finally
+            {
+                Post("settings.aspx", Get("settings.aspx"), "ExcludedUsers_value", excluded, P + "btSubmit", "Submit");
+            }
         }
 
         [Fact]
