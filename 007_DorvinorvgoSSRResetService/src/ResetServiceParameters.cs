@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace Dorvinor.vgoSSR.ResetService
 {
@@ -21,6 +22,8 @@ namespace Dorvinor.vgoSSR.ResetService
         private string m_szSyslogServer = string.Empty;
         private int m_nSyslogPort = 514;
         private LogFilter m_nSyslogFilter = LogFilter.ResetStart | LogFilter.ResetSuccess | LogFilter.ResetFail | LogFilter.ResetCancel | LogFilter.ResetLockedOut;
+        private string m_szPluginFolder = "bin/plugins";
+        private string m_szConnectorAssembly = string.Empty;
 
         /// <summary>
         /// A reset is granted when the score reaches this level.
@@ -117,6 +120,34 @@ namespace Dorvinor.vgoSSR.ResetService
         {
             get { return m_nSyslogFilter; }
             set { m_nSyslogFilter = value; }
+        }
+
+        /// <summary>
+        /// The folder of the plug-in assemblies (the connector and the external answer
+        /// validators), relative to the web services' folder.
+        /// </summary>
+        public string PluginFolder
+        {
+            get { return m_szPluginFolder; }
+            set { m_szPluginFolder = value; }
+        }
+
+        /// <summary>
+        /// The file name of the configured connector's assembly in the plug-in folder; "" when no
+        /// connector is configured.
+        /// </summary>
+        public string ConnectorAssembly
+        {
+            get { return m_szConnectorAssembly; }
+            set { m_szConnectorAssembly = value; }
+        }
+
+        /// <summary>
+        /// The full path of a file in the plug-in folder.
+        /// </summary>
+        public string PluginPath(string szFile)
+        {
+            return Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, m_szPluginFolder), szFile);
         }
 
         /// <summary>

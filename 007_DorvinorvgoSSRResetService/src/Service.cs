@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Security.Cryptography;
 
 using UnManagedWindowsSDK;
@@ -24,6 +25,7 @@ namespace Dorvinor.vgoSSR.ResetService
 
         private UserCollection m_oUsers = new UserCollection();
         private Dorvinor.vgoSSR.Connectors.ISSPRConnector m_oConnector = null;
+        private string m_szConnectorAssembly = string.Empty;
 
         private Service()
         {
@@ -71,11 +73,41 @@ namespace Dorvinor.vgoSSR.ResetService
 
         /// <summary>
         /// The configured connector that owns the reset interview, or null when none is configured.
+        /// It is loaded from the plug-in folder when the ConnectorAssembly setting names another.
         /// </summary>
         public Dorvinor.vgoSSR.Connectors.ISSPRConnector Connector
         {
-            get { return m_oConnector; }
+            get
+            {
+                ResetServiceParameters parameters = this.ServiceParameters;
+                lock (m_oLock)
+                {
+                    if (parameters.ConnectorAssembly != m_szConnectorAssembly)
+                    {
+                        m_oConnector = parameters.ConnectorAssembly == string.Empty ? null :
+                            (Dorvinor.vgoSSR.Connectors.ISSPRConnector)CreatePlugin(parameters.PluginPath(parameters.ConnectorAssembly), typeof(Dorvinor.vgoSSR.Connectors.ISSPRConnector));
+                        m_szConnectorAssembly = parameters.ConnectorAssembly;
+                    }
+                    return m_oConnector;
+                }
+            }
             set { m_oConnector = value; }
+        }
+
+        /// <summary>
+        /// Makes an instance of the first public class in the plug-in assembly that implements the
+        /// interface; null when there is none.
+        /// </summary>
+        internal static object CreatePlugin(string szAssemblyFile, Type oInterface)
+        {
+            foreach (Type oType in Assembly.LoadFrom(szAssemblyFile).GetExportedTypes())
+            {
+                if (oType.IsClass && !oType.IsAbstract && oInterface.IsAssignableFrom(oType))
+                {
+                    return Activator.CreateInstance(oType);
+                }
+            }
+            return null;
         }
 
         /// <summary>

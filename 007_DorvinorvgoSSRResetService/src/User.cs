@@ -149,7 +149,8 @@ namespace Dorvinor.vgoSSR.ResetService
         /// <summary>
         /// Checks an answer to one of the user's questions: a right answer scores the question's
         /// CorrectResponseWeight, a wrong one (or a question the user has no answer to) its
-        /// WrongResponseWeight.
+        /// WrongResponseWeight. The answer to a question whose answer source is an external
+        /// validator is checked by that validator.
         /// </summary>
         public int AnswerQuestion(SystemQuestion question, string answer)
         {
@@ -157,7 +158,15 @@ namespace Dorvinor.vgoSSR.ResetService
             {
                 if (enrolled.SystemQuestionGUID == question.GUID)
                 {
-                    if (Helper.IsSameAnswer(question.FoldAnswer(answer), enrolled.Answer))
+                    if (question.AnswerSource == AnswerSource.ExternalValidator)
+                    {
+                        Validators.IAnswerValidator validator = Validators.ValidatorHelper.GetValidator(question.ExternalValidator);
+                        if (validator != null && validator.IsValidAnswer(this, answer))
+                        {
+                            return question.CorrectResponseWeight;
+                        }
+                    }
+                    else if (Helper.IsSameAnswer(question.FoldAnswer(answer), enrolled.Answer))
                     {
                         return question.CorrectResponseWeight;
                     }

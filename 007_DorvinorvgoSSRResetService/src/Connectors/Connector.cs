@@ -8,6 +8,12 @@ namespace Dorvinor.vgoSSR.Connectors
     public interface ISSPRConnector
     {
         ISSPRPasswordReset CreatePasswordResetSession();
+
+        /// <summary>
+        /// Whether the user's name and password are right at the connector (the enrolment's
+        /// credentials step).
+        /// </summary>
+        bool Authenticate(string username, string password);
     }
 
     /// <summary>
