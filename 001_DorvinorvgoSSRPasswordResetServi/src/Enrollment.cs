@@ -246,8 +246,9 @@ namespace Dorvinor.vgoSSR.PasswordResetService
         }
 
         /// <summary>
-        /// Logs the user on to the configured connector (stage CheckCredentials). The connector
-        /// interface has no credential check yet, so this only answers when none is configured.
+        /// Logs the user on to the configured connector (stage CheckCredentials). Right
+        /// credentials keep the user's name at the connector (stored when the enrolment finishes)
+        /// and let the questions follow; wrong ones answer INVALID_PASSWORD.
         /// </summary>
         [WebMethod(Description = "Log on to the configured connector.", EnableSession = true)]
         public EnrollmentOperation AuthenticateToConnector(string username, string password)
@@ -256,7 +257,18 @@ namespace Dorvinor.vgoSSR.PasswordResetService
             {
                 return new EnrollmentOperation("No connector is configured.");
             }
-            return new EnrollmentOperation("The connector does not check credentials.");
+            EnrollmentInterview ei = getEnrollmentInterview();
+            if (ei == null)
+            {
+                return new EnrollmentOperation("No Enrollment Session Active");
+            }
+            if (!Service.getResetService().Connector.Authenticate(username, password))
+            {
+                return new EnrollmentOperation("The connector refused the credentials: INVALID_PASSWORD");
+            }
+            ei.User.ConnectorUsername = username;
+            ei.SessionData.SessionStage = EnrollmentStage.LowLevelAccess;
+            return new EnrollmentOperation(ei.SessionData);
         }
 
         private RequestResult ExecuteRequest(ManagementRequest request)

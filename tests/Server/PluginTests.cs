@@ -1,6 +1,10 @@
 using System;
-using System.Xml;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using Tests.ResetSvc;
+using Tests.Sites;
 using Xunit;
 using AdminSvc = Tests.AdminSvc;
 
@@ -15,21 +19,14 @@ namespace Tests.Server
     {
         /// <summary>
         /// Configures the connector as the administrator does, in the service's stored
-        /// configuration; "" removes it. A configured connector takes over every reset, so
-        /// each test that sets one sets "" again.
+        /// configuration. A configured connector takes over every reset and enrolment, so the
+        /// store's files are put back when the result is disposed.
         /// </summary>
-        private static void SetConnector(string assembly)
+        private static RootEnrolment Connector()
         {
-            string file = Server.StoreFile("Configuration.xml");
-            XmlDocument doc = new XmlDocument();
-            doc.Load(file);
-            XmlNode parameters = doc.SelectSingleNode("/Configuration/ResetServiceParameters");
-            XmlNode node = parameters.SelectSingleNode("ConnectorAssembly");
-            if (node != null)
-                parameters.RemoveChild(node);
-            if (assembly != "")
-                parameters.AppendChild(doc.CreateElement("ConnectorAssembly")).InnerText = assembly;
-            doc.Save(file);
+            RootEnrolment store = new RootEnrolment();
+            store.Edit("Configuration.xml", doc => doc.Root.Element("ResetServiceParameters").SetElementValue("ConnectorAssembly", "StubConnector.dll"));
+            return store;
         }
 
         private static string Answer(PasswordReset client, string answer)
@@ -43,8 +40,7 @@ namespace Tests.Server
         [Fact]
         public void ResetThroughTheConfiguredConnector()
         {
-            SetConnector("StubConnector.dll");
-            try
+            using (Connector())
             {
                 // The connector's questions, its score: -10 + 5 stays under the success level.
                 PasswordReset client = Server.Start(@"CORP\user28");
@@ -60,12 +56,47 @@ namespace Tests.Server
                 Assert.True(Server.Finish(client, "User28#2025").Succeeded);
                 Assert.True(Server.LogonUser("CORP", "user28", "User28#2025"));
             }
-            finally
-            {
-                SetConnector("");
-            }
             // Without the connector user28, who enrolled no answers here, cannot start.
             Assert.False(Server.Client().resetPasswordStart(new ResetStartRequest { Label = @"CORP\user28" }).Succeeded);
+        }
+
+        /// <summary>
+        /// Gets the enrolment page, or posts its form (its view state) with the fields and the
+        /// button, as a browser does; returns the page's text.
+        /// </summary>
+        private static string Post(HttpClient http, ref string page, params string[] fields)
+        {
+            string url = "http://127.0.0.1:" + Server.Base + "/enroll/EnrollUser.aspx";
+            if (page == null)
+                return page = http.GetStringAsync(url).Result;
+            List<KeyValuePair<string, string>> form = new List<KeyValuePair<string, string>>();
+            foreach (Match hidden in Regex.Matches(page, "name=\"(__VIEWSTATE|__EVENTVALIDATION)\"[^>]*value=\"([^\"]*)\""))
+                form.Add(new KeyValuePair<string, string>(hidden.Groups[1].Value, WebUtility.HtmlDecode(hidden.Groups[2].Value)));
+            for (int i = 0; i < fields.Length; i += 2)
+                form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
+            page = http.PostAsync(url, new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
+            return WebUtility.HtmlDecode(Regex.Replace(page, "<[^>]*>", " "));
+        }
+
+        [Fact]
+        public void EnrolmentAsksForTheConnectorCredentialsFirst()
+        {
+            using (Connector())
+            {
+                HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+                string page = null;
+                Post(http, ref page);
+                string text = Post(http, ref page, "txtEmail", "", "lbLanguages", "en-us", "btStart", "x");
+                Assert.Contains("Log on to StubConnector with your user name and password.", text);
+                Assert.DoesNotContain("What is your favourite colour?", text);
+
+                text = Post(http, ref page, "txtUsername", "jwhite", "txtPassword", "Conn#2025", "btAuthenticate", "x");
+                Assert.Contains("The user name or password is wrong.", text);
+
+                text = Post(http, ref page, "txtUsername", "jwhite", "txtPassword", "Conn#2024", "btAuthenticate", "x");
+                Assert.DoesNotContain("The user name or password is wrong.", text);
+                Assert.Contains("What is your favourite colour?", text);
+            }
         }
 
         [Fact]
