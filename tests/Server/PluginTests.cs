@@ -61,12 +61,12 @@ namespace Tests.Server
         }
 
         /// <summary>
-        /// Gets the enrolment page, or posts its form (its view state) with the fields and the
-        /// button, as a browser does; returns the page's text.
+        /// Gets a page of the sites, or posts its form (its view state) with the fields and the
+        /// button or event target, as a browser does; returns the page's text.
         /// </summary>
-        private static string Post(HttpClient http, ref string page, params string[] fields)
+        private static string Post(HttpClient http, string path, ref string page, params string[] fields)
         {
-            string url = "http://127.0.0.1:" + Server.Base + "/enroll/EnrollUser.aspx";
+            string url = "http://127.0.0.1:" + Server.Base + path;
             if (page == null)
                 return page = http.GetStringAsync(url).Result;
             List<KeyValuePair<string, string>> form = new List<KeyValuePair<string, string>>();
@@ -78,6 +78,8 @@ namespace Tests.Server
             return WebUtility.HtmlDecode(Regex.Replace(page, "<[^>]*>", " "));
         }
 
+        private const string EnrollPage = "/enroll/EnrollUser.aspx";
+
         [Fact]
         public void EnrolmentAsksForTheConnectorCredentialsFirst()
         {
@@ -85,15 +87,15 @@ namespace Tests.Server
             {
                 HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
                 string page = null;
-                Post(http, ref page);
-                string text = Post(http, ref page, "txtEmail", "", "lbLanguages", "en-us", "btStart", "x");
+                Post(http, EnrollPage, ref page);
+                string text = Post(http, EnrollPage, ref page, "txtEmail", "", "lbLanguages", "en-us", "btStart", "x");
                 Assert.Contains("Log on to StubConnector with your user name and password.", text);
                 Assert.DoesNotContain("What is your favourite colour?", text);
 
-                text = Post(http, ref page, "txtUsername", "jwhite", "txtPassword", "Conn#2025", "btAuthenticate", "x");
+                text = Post(http, EnrollPage, ref page, "txtUsername", "jwhite", "txtPassword", "Conn#2025", "btAuthenticate", "x");
                 Assert.Contains("The user name or password is wrong.", text);
 
-                text = Post(http, ref page, "txtUsername", "jwhite", "txtPassword", "Conn#2024", "btAuthenticate", "x");
+                text = Post(http, EnrollPage, ref page, "txtUsername", "jwhite", "txtPassword", "Conn#2024", "btAuthenticate", "x");
                 Assert.DoesNotContain("The user name or password is wrong.", text);
                 Assert.Contains("What is your favourite colour?", text);
             }
@@ -107,6 +109,13 @@ namespace Tests.Server
             AdminSvc.RequestResult result = admin.ExecuteRequest(new AdminSvc.ValidatorInfoRequest());
             Assert.True(result.Succeeded, result.ErrorMessage);
             Assert.Equal(new[] { "StubValidator.dll|Employee number (HR system)" }, (string[])result.Item);
+
+            // The questions page offers it, and shows it chosen for the question that names it.
+            HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+            string page = null;
+            Post(http, "/admin/questions.aspx", ref page);
+            Post(http, "/admin/questions.aspx", ref page, "__EVENTTARGET", "ctl00$contentMain${55555555-5555-5555-5555-555555555555}");
+            Assert.Contains("<option selected=\"selected\" value=\"StubValidator.dll\">Employee number (HR system)</option>", page);
         }
 
         [Fact]
