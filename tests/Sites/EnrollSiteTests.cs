@@ -193,6 +193,10 @@ namespace Tests.Sites
                 store.Edit("UserInformation.xml", doc => doc.Root.Add(
                     new XElement("UserInformation", new XElement("strSid", RootEnrolment.RootSid), new XElement("strUserName", @"CORP\root"), new XElement("bEnrolled", true)),
                     new XElement("UserAnswers", new XElement("strSid", RootEnrolment.RootSid), new XElement("QuestionGUID", "33333333-3333-3333-3333-333333333333"), new XElement("Answer", "old"))));
+                store.Edit("Events.xml", doc => doc.Root.Add(new XElement("EnrollmentSessions", new XElement("User", @"CORP\root"),
+                    new XElement("SessionStart", "2020-01-02T10:00:00"), new XElement("SessionEnd", "2020-01-02T10:05:00"),
+                    new XElement("SessionState", "Finished_Enrolled"), new XElement("SessionStage", "LowLevelAccess"))));
+                DateTime started = DateTime.Now;
                 Get();
                 Assert.Contains("You are already enrolled.", Text);
                 Assert.Equal(new[] { "Re-enrol" }, Buttons);
@@ -211,6 +215,11 @@ namespace Tests.Sites
                 Assert.Equal("de", root.Language);
                 Assert.Equal(new[] { new Guid("11111111-1111-1111-1111-111111111111"), new Guid("22222222-2222-2222-2222-222222222222"), new Guid("33333333-3333-3333-3333-333333333333") },
                     root.AnswerList.Select(a => a.SystemQuestionGUID).OrderBy(g => g).ToArray());
+
+                // The user list shows the newest enrolment's time.
+                UsersInfoRequest users = new UsersInfoRequest();
+                users.Criteria = new UserSearchFindAll { ShowEnrolledUsers = true, ShowEnrollDateTime = true };
+                Assert.True(((List<User>)users.Execute().Item).Single(u => u.Label == "root").EnrollDateTime >= started.AddSeconds(-1));
             }
         }
 

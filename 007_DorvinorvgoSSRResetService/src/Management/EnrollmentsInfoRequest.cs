@@ -34,7 +34,8 @@ namespace Dorvinor.vgoSSR.ResetService.Management
     }
 
     /// <summary>
-    /// The stored enrolment sessions in a state, in the order they were stored.
+    /// The stored enrolment sessions in a state, each user's together and the newest first, as
+    /// UserSearchFindAll reads them.
     /// </summary>
     public class EnrollmentSearchByState : EnrollmentSearchCriteria
     {
@@ -56,6 +57,11 @@ namespace Dorvinor.vgoSSR.ResetService.Management
                     sessions.Add(session);
                 }
             }
+            sessions.Sort(delegate(EnrollmentSessionData a, EnrollmentSessionData b)
+            {
+                int nByUser = string.Compare(a.User, b.User, true);
+                return nByUser != 0 ? nByUser : b.SessionEnd.CompareTo(a.SessionEnd);
+            });
             return sessions;
         }
     }
