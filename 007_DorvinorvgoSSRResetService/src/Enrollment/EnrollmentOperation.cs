@@ -1,6 +1,8 @@
 using System;
 using System.Xml.Serialization;
 
+using Dorvinor.vgoSSR.ResetService.Reset;
+
 namespace Dorvinor.vgoSSR.ResetService.Enrollment
 {
     /// <summary>
@@ -14,39 +16,9 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
     }
 
     /// <summary>
-    /// The outcome of an Enrollment web service call: whether it succeeded and, if not, why.
-    /// </summary>
-    public class EnrollmentOperationResult
-    {
-        private bool m_bSucceeded = true;
-        private string m_szResultInfo = string.Empty;
-
-        public EnrollmentOperationResult()
-        {
-        }
-
-        public EnrollmentOperationResult(bool bSucceeded, string szResultInfo)
-        {
-            m_bSucceeded = bSucceeded;
-            m_szResultInfo = szResultInfo;
-        }
-
-        public bool Succeeded
-        {
-            get { return m_bSucceeded; }
-            set { m_bSucceeded = value; }
-        }
-
-        public string ResultInfo
-        {
-            get { return m_szResultInfo; }
-            set { m_szResultInfo = value; }
-        }
-    }
-
-    /// <summary>
-    /// The answer of an Enrollment web service call: its result and the item it returns.
-    /// (object item) and () succeed, (string message) fails with the message as ResultInfo.
+    /// The answer of an Enrollment web service call: its result (Succeeded and, if not, why in
+    /// ResultInfo) and the item it returns. (object item) and () succeed, (string message) fails
+    /// with the message as ResultInfo.
     /// </summary>
     [XmlInclude(typeof(EnrollmentSessionData))]
     [XmlInclude(typeof(EnrollmentInterviewParameters))]
@@ -54,7 +26,7 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
     [XmlInclude(typeof(SystemQuestion))]
     public class EnrollmentOperation
     {
-        private EnrollmentOperationResult m_oResult = new EnrollmentOperationResult();
+        private ResetOperationResult m_oResult = new ResetOperationResult();
         private object m_oItem = null;
 
         public EnrollmentOperation()
@@ -68,7 +40,7 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
 
         public EnrollmentOperation(string szMessage)
         {
-            m_oResult = new EnrollmentOperationResult(false, szMessage);
+            m_oResult = new ResetOperationResult(szMessage);
         }
 
         public bool Succeeded
@@ -77,7 +49,7 @@ namespace Dorvinor.vgoSSR.ResetService.Enrollment
             set { m_oResult.Succeeded = value; }
         }
 
-        public EnrollmentOperationResult Result
+        public ResetOperationResult Result
         {
             get { return m_oResult; }
             set { m_oResult = value; }
