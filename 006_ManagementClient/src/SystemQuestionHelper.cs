@@ -6,8 +6,8 @@ namespace ManagementClient
 {
     /// <summary>
     /// Sorts the question records the service returns into neutral questions (empty Language) and
-    /// their translations (same GUID, a language code). A translation only carries its text; the
-    /// other properties come from its neutral question.
+    /// their translations (same GUID, a language code). The service (QuestionsInfoRequest) has
+    /// already given each translation the other properties of its neutral question.
     /// </summary>
     public class SystemQuestionHelper
     {
@@ -44,8 +44,8 @@ namespace ManagementClient
         }
 
         /// <summary>
-        /// Returns the question's translation into the language, completed from its neutral
-        /// record, or the neutral record itself when there is no translation.
+        /// Returns the question's translation into the language, or the neutral record itself when
+        /// there is no translation.
         /// </summary>
         public SystemQuestion GetLocalizedQuestion(Guid guid, string szLanguage)
         {
@@ -60,19 +60,7 @@ namespace ManagementClient
                 else if (!String.IsNullOrEmpty(szLanguage) && q.Language == szLanguage)
                     localized = q;
             }
-            if (localized == null || neutral == null)
-                return neutral;
-
-            localized.Status = neutral.Status;
-            localized.Required = neutral.Required;
-            localized.CorrectResponseWeight = neutral.CorrectResponseWeight;
-            localized.WrongResponseWeight = neutral.WrongResponseWeight;
-            localized.AnswerSource = neutral.AnswerSource;
-            localized.ExternalValidator = neutral.ExternalValidator;
-            localized.MinLength = neutral.MinLength;
-            localized.RegExp = neutral.RegExp;
-            localized.Options = neutral.Options;
-            return localized;
+            return (localized == null || neutral == null) ? neutral : localized;
         }
     }
 }
