@@ -97,7 +97,8 @@ namespace Tests.Server
 
         public Listener(int port, bool smtp)
         {
-            Thread thread = smtp ? new Thread(() => ServeSmtp(port)) : new Thread(() => ServeSyslog(port));
+            // The runner's exit aborts a listener in the middle of a read: that ends it quietly.
+            Thread thread = new Thread(() => { try { if (smtp) ServeSmtp(port); else ServeSyslog(port); } catch (IOException) { } });
             thread.IsBackground = true;
             thread.Start();
         }
