@@ -30,7 +30,7 @@ namespace Dorvinor.vgoSSR.PasswordResetService
         /// The name of the Session Key which references the currently active (reset)
         /// interview object.
         /// </summary>
-        private readonly String SESSION_KEY = "RESET_SESSION";
+        internal const String SESSION_KEY = "RESET_SESSION";
 
         /// <summary>
         /// Constructor.  This constructor is called by the IIS Host when each

@@ -38,6 +38,7 @@ namespace Tests.Server
             string events = File.ReadAllText(Server.StoreFile("Events.xml"));
             Assert.Contains("<State>Password_Change_Done</State>", events);
             Assert.Contains("<HostAddress>10.0.0.7</HostAddress>", events);
+            Assert.DoesNotContain("<SessionEnd>0001-01-01", events);
         }
 
         [Fact]

@@ -376,6 +376,7 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
                         // after success; failed attempts keep it alive for a retry.
                         if (result.Status == 0)
                         {
+                            sessionEnd = DateTime.Now;
                             user.WriteResetEvent(this);
                             service.Users.Remove(User);
                         }

@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="Dorvinor.vgoSSR.PasswordResetService.Global" %>
