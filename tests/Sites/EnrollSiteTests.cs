@@ -203,6 +203,9 @@ namespace Tests.Sites
 
                 Post("btStart", "txtEmail", "", "lbLanguages", "de");
                 Assert.Contains("Was ist Ihre Lieblingsfarbe?", Text);
+                string help = Regex.Match(m_page, "window.open\\('([^']+)'").Groups[1].Value;
+                Assert.Equal("/vgoselfservicereset/help/web/de/enroll.htm", help);
+                Assert.Contains("Enrolment help", m_http.GetStringAsync("http://127.0.0.1:" + Store.Base + help).Result);
                 Answer("green");
                 Answer("Rome");
                 Post("btOptionalNext");

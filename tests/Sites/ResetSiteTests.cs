@@ -118,6 +118,11 @@ namespace Tests.Sites
             string url = Regex.Match(new Browser().Html, "window.open\\('([^']+)'").Groups[1].Value;
             Assert.Equal("/vgoselfservicereset/help/web/reset.htm", url);
             Assert.Contains("Reset your password", new Browser(url).Html);
+
+            // alice enrolled in German: her help link is the German folder's, which serves the page.
+            url = Regex.Match(Start(@"CORP\alice").Html, "window.open\\('([^']+)'").Groups[1].Value;
+            Assert.Equal("/vgoselfservicereset/help/web/de/reset.htm", url);
+            Assert.Contains("Reset your password", new Browser(url).Html);
         }
 
         [Fact]
