@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Dorvinor.vgoSSR.ResetService.Management;
 using Xunit;
 
 namespace Tests.Sites
@@ -309,6 +311,36 @@ namespace Tests.Sites
                 html = Event(html, P + guid);
                 html = Post("questions.aspx", html, P + "ckEnabled", null, P + "btSubmit", "Modify");
                 Assert.Equal("No", Rows(html).Single(r => r.Guid == guid).Enabled);
+            }
+        }
+
+        [Fact]
+        public void NewQuestionIsStoredWithoutTheAclOfTheQuestionOpenedBefore()
+        {
+            // The test store's food question gets an ACL while the test runs.
+            const string food = "44444444-4444-4444-4444-444444444444";
+            new AddQuestionAclRequest { GUID = food, Acl = { new SSPRAcl { Domain = "CORP", Description = "Staff" },
+                new SSPRAcl { Domain = "CORP", Description = "Carol White", SecurityType = SecurityType.User, AceType = AceType.Deny } } }.Execute();
+            string domain = Value(Get("excludedUsersEditor.aspx"), "lbTrustDomains");
+            string text = "New question " + Guid.NewGuid().ToString("N").Substring(0, 6) + "?";
+            try
+            {
+                string html = Event(Get("questions.aspx"), P + "{" + food + "}");
+                Assert.Equal(new[] { "Staff" }, List(html, "lbAllowACL").Select(o => o.Text));
+                // Back to the list, then a new question with empty lists while SALES is shown.
+                html = Post("questions.aspx", Get("questions.aspx"), P + "btNewQuestion", "New question");
+                html = Event(html, P + "lbTrustDomains", P + "lbTrustDomains", "SALES");
+                html = Post("questions.aspx", html, P + "txtQuestionText", text, P + "txtCorrectWeight", "5", P + "txtWrongWeight", "-5",
+                    P + "txtMinLength", "2", P + "ckEnabled", null, P + "btSubmit", "Create");
+                Guid created = new Guid(Rows(html).Single(r => r.Text == text).Guid);
+                XDocument questions = XDocument.Load(Server.Server.StoreFile("Questions.xml"));
+                Assert.DoesNotContain(questions.Root.Elements("QuestionAcl"), e => new Guid((string)e.Element("GUID")) == created);
+            }
+            finally
+            {
+                new AddQuestionAclRequest { GUID = food }.Execute();
+                string editor = Post("questions.aspx", Get("questions.aspx"), P + "btNewQuestion", "New question");
+                Event(editor, P + "lbTrustDomains", P + "lbTrustDomains", domain);
             }
         }
     }

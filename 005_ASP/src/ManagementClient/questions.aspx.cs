@@ -29,8 +29,8 @@ namespace ManagementClient
         private const string KeyName = @"HKEY_LOCAL_MACHINE\SOFTWARE\Dorvinor\SSPR\SSPRService";
         /// <summary>
         /// Static, so one array is shared by every request and session in the process. It holds
-        /// whichever question ACL was loaded last by PopulateAvailableGroupsAndUsers, and
-        /// BuildAclFromControls later reads it back.
+        /// the ACL of the question PopulateAvailableGroupsAndUsers opened last, empty for a new
+        /// question, and BuildAclFromControls later reads it back.
         /// </summary>
         private static WebRef.SSPRAcl[] m_systemQuestionAcl = new WebRef.SSPRAcl[0];
 
@@ -966,6 +966,10 @@ namespace ManagementClient
                             Session["deny:" + lbTrustDomains.Items[i]] = denyItems;
                         }
                     }
+                }
+                else
+                {
+                    m_systemQuestionAcl = new WebRef.SSPRAcl[0];
                 }
             }
             catch(Exception exp)
