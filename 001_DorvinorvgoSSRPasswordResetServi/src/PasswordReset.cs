@@ -493,6 +493,8 @@ namespace Dorvinor.vgoSSR.PasswordResetService
             catch(Exception) 
             {
             }
+            mySearcher.Dispose();
+            entry.Dispose();
 
             Service svc = Service.getResetService();
             if (svc != null)

@@ -57,11 +57,28 @@ namespace SSPRHelper {
         /// </summary>
         /// <param name="name">The name of the domain object to remove.</param>
         public void Remove(string name) {
-            T trustee = m_Hash[name];
-            if(trustee != null) {
+            T trustee;
+            if(m_Hash.TryGetValue(name, out trustee) && trustee != null) {
                 base.Remove(trustee);
                 m_Hash.Remove(name);
             }
+        }
+
+        /// <summary>
+        /// Removes all objects from both the base List and the dictionary.
+        /// </summary>
+        public new void Clear() {
+            base.Clear();
+            m_Hash.Clear();
+        }
+
+        /// <summary>
+        /// Removes the object at the index from both the base List and the dictionary.
+        /// </summary>
+        /// <param name="index">The index of the object to remove.</param>
+        public new void RemoveAt(int index) {
+            m_Hash.Remove(base[index].Name);
+            base.RemoveAt(index);
         }
     }
 }

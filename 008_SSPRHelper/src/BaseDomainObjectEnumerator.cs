@@ -98,6 +98,9 @@ namespace SSPRHelper {
             else {
                 IntPtr pDcInfo = IntPtr.Zero;
                 DsGetDcName(IntPtr.Zero, info.DomainNameFlat, IntPtr.Zero, IntPtr.Zero, BaseDomainObjectEnumerator.DS_IS_FLAT_NAME, ref pDcInfo);
+                if (pDcInfo == IntPtr.Zero) {
+                    return null;
+                }
                 DOMAIN_CONTROLLER_INFO dcInfo = (DOMAIN_CONTROLLER_INFO)Marshal.PtrToStructure(pDcInfo, typeof(DOMAIN_CONTROLLER_INFO));
                 NetApiBufferFree(pDcInfo);
                 return dcInfo.DomainControllerName;

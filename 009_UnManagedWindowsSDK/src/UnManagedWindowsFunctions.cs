@@ -83,14 +83,14 @@ namespace UnManagedWindowsSDK
         [DllImport("advapi32.dll")]
         static extern int ConvertSidToStringSid(byte[] pSID, IntPtr lptStr);
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         static extern int LookupAccountName(StringBuilder lpSystemName, StringBuilder lpAccountName, byte[] pSid, ref uint cdSid,
                                         StringBuilder lpDomain, ref uint cdDomainName, ref int peUse);
 
         [DllImport("Kernel32.dll")]
         static extern int GetLastError();
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         static extern int LookupAccountSid(StringBuilder lpSystemName, IntPtr pSid, StringBuilder lpName, ref uint cchName,
                                             StringBuilder lpDomain, ref uint cchRefDomain, ref int peUse);
 
@@ -298,8 +298,8 @@ namespace UnManagedWindowsSDK
             unicodeString.Length = (short)(LOGON_AS_SERVICE.Length*2);
             unicodeString.MaximumLength = (short)((LOGON_AS_SERVICE.Length+1)*2);
             // The struct is pinned so that the address handed to LsaAddAccountRights stays valid
-            // for the call. It is freed only on the success path, together with the policy handle
-            // and the string.
+            // for the call. It is freed together with the policy handle and the string, whether
+            // or not the calls succeed.
             GCHandle items = GCHandle.Alloc(unicodeString, GCHandleType.Pinned);
             
             
@@ -311,14 +311,16 @@ namespace UnManagedWindowsSDK
                 byte[] accountSID = GetPSid(strAccountRaw);
                 // add the right to the account
                 returnValue = LsaAddAccountRights(policyHandle, accountSID, items.AddrOfPinnedObject(), 1);
-
-                LsaClose(policyHandle);
-                items.Free();
-                Marshal.FreeHGlobal(right);
             }
             catch
             {
                 return false;
+            }
+            finally
+            {
+                LsaClose(policyHandle);
+                items.Free();
+                Marshal.FreeHGlobal(right);
             }
 
             if(returnValue != STATUS_SUCCESS)
@@ -414,7 +416,12 @@ namespace UnManagedWindowsSDK
             IntPtr ifoAlloc = Marshal.AllocHGlobal(cBytesNeeded);
 
             if(false == QueryServiceConfig(hSvr, ifoAlloc, cBytesNeeded, ref cBytesNeeded))
+            {
+                Marshal.FreeHGlobal(ifoAlloc);
+                CloseServiceHandle(hSvr);
+                CloseServiceHandle(hScm);
                 return "";
+            }
 
             QUERY_SERVICE_CONFIG infoStruct = (QUERY_SERVICE_CONFIG)Marshal.PtrToStructure(ifoAlloc, typeof(QUERY_SERVICE_CONFIG));
 
@@ -423,6 +430,8 @@ namespace UnManagedWindowsSDK
             string strAccount = (IntPtr.Zero == infoStruct.ServiceStartName) ? "Local System" : Marshal.PtrToStringAnsi(infoStruct.ServiceStartName);
 
             Marshal.FreeHGlobal(ifoAlloc);
+            CloseServiceHandle(hSvr);
+            CloseServiceHandle(hScm);
 
             return strAccount;
         }
@@ -618,6 +627,7 @@ namespace UnManagedWindowsSDK
 
             IntPtr dcPtr = IntPtr.Zero;
             int nRet=NetGetDCName(IntPtr.Zero, ServerName, ref dcPtr);
+            Marshal.FreeCoTaskMem(ServerName);
             
             if(NERR_SUCCESS != nRet)
                 return null;
@@ -691,7 +701,7 @@ namespace UnManagedWindowsSDK
                                 ref peUse);                 // SID type
 
             
-            int nLastErr = GetLastError();
+            int nLastErr = Marshal.GetLastWin32Error();
 
             if (0 == cRetConvert)
             {
@@ -711,10 +721,12 @@ namespace UnManagedWindowsSDK
                                 strDomainName,              // domain name
                                 ref cchRefDomain,           // size of domain name buffer
                                 ref peUse);                 // SID type
+                    // The SID was allocated by the API: FreeHGlobal releases it with LocalFree.
+                    Marshal.FreeHGlobal(ptrPSid);
                 
                     if (0 == cRetConvert)
                     {
-                        nLastErr = GetLastError();
+                        nLastErr = Marshal.GetLastWin32Error();
                         
                         //need to know when it hasn't been resolved
                         if(1332 == nLastErr)
@@ -735,6 +747,7 @@ namespace UnManagedWindowsSDK
             // This is reached when the first lookup did not fail with a size error. An unmapped
             // SID still yields the unknown-user text, and every other outcome becomes a
             // Win32Exception.
+            Marshal.FreeHGlobal(ptrPSid);
             if((0 == cRetConvert) && (1332 == nLastErr))
                 return LocalizationManager.GetString("Admin.EnrollAndResetLogs~UnknownUser");
 
@@ -780,7 +793,7 @@ namespace UnManagedWindowsSDK
 
             //This call should always fail
 
-            int nLastErr = GetLastError();
+            int nLastErr = Marshal.GetLastWin32Error();
             
             //nLast should be 122
             //nLastErr == 126 on 2003
@@ -809,7 +822,7 @@ namespace UnManagedWindowsSDK
                 if(1 != nRet)
                 {
                     
-                    nLastErr = GetLastError();
+                    nLastErr = Marshal.GetLastWin32Error();
                     
                     //This seems to be what Local System returns - so we need to check for it
                     //and do something manually
@@ -827,7 +840,7 @@ namespace UnManagedWindowsSDK
                     else
                     {
                         string szMsg = "Failed Account Lookup After Allocation with Error";
-                        int nErr = GetLastError();
+                        int nErr = Marshal.GetLastWin32Error();
                         szMsg += nErr.ToString();
                         
                         CUnmanagedExceptions err = new CUnmanagedExceptions(szMsg);
@@ -883,6 +896,8 @@ namespace UnManagedWindowsSDK
 
                 IntPtr thisPtr = Marshal.ReadIntPtr(stringPtr);
                 strSid = Marshal.PtrToStringAnsi(thisPtr);
+                // The string was allocated by the API: FreeHGlobal releases it with LocalFree.
+                Marshal.FreeHGlobal(thisPtr);
             
 
                 Marshal.FreeHGlobal(stringPtr);

@@ -36,6 +36,16 @@ namespace Tests.Libraries
             Assert.True(corp.Contains("user30"));
             Assert.False(corp.Contains("dave"));
 
+            // Removing a missing name does nothing; a name taken out by RemoveAt or Clear can be
+            // added again.
+            DomainUser alice = corp["alice"];
+            corp.Remove("dave");
+            corp.RemoveAt(corp.IndexOf(alice));
+            corp.Add(alice);
+            Assert.Contains(alice, corp);
+            corp.Clear();
+            Assert.False(corp.Contains("alice"));
+
             DomainUserCollection sales = DomainUserEnumerator.Enumerate("SALES");
             Assert.Equal(2, sales.Count);
             Assert.Equal("Erin Green", sales["erin"].FullName);

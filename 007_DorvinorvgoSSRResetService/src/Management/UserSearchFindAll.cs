@@ -63,9 +63,9 @@ namespace Dorvinor.vgoSSR.ResetService.Management
         {                        
             string szDefaultDomain = BaseDomainObjectEnumerator.GetMachineDomain();
             // The DisplayDomain registry value overrides the machine's own domain; when the value
-            // is absent, the machine domain is used.
+            // or its key is absent, the machine domain is used.
             string szDomain = (string)Registry.GetValue(
-                @"HKEY_LOCAL_MACHINE\SOFTWARE\Dorvinor\SSPR\SSPRService", "DisplayDomain", szDefaultDomain);
+                @"HKEY_LOCAL_MACHINE\SOFTWARE\Dorvinor\SSPR\SSPRService", "DisplayDomain", szDefaultDomain) ?? szDefaultDomain;
 
             // With both flags off nothing can match, so an empty list is returned before any
             // storage or directory work is done.
@@ -78,11 +78,11 @@ namespace Dorvinor.vgoSSR.ResetService.Management
             sysConfigurationRequest.LoadNTService = true;
             RequestResult sysConfigurationResult = sysConfigurationRequest.Execute();
             
-            // A failed configuration load yields an empty list rather than an exception, so
-            // callers cannot tell it apart from "no users".
+            // A failed configuration load is reported with its message, as the listing errors
+            // below are.
             if (!sysConfigurationResult.Succeeded)
             {
-                return new List<User>();
+                throw new Exception(sysConfigurationResult.ErrorMessage);
             }
 
             SystemConfiguration config = (SystemConfiguration)sysConfigurationResult.Item;
@@ -278,9 +278,8 @@ namespace Dorvinor.vgoSSR.ResetService.Management
                 string szAccountDomain = oSessionData.User.Split('\\')[0].ToUpper();
                 string szAccountName = oSessionData.User.Split('\\')[1];
 
-                // Here the domain is compared after upper-casing only the session side, so a
-                // caller-supplied domain given in lower case will match no session.
-                if (szAccountDomain != domain)
+                // Both sides are compared upper-cased, so a domain given in lower case matches.
+                if (szAccountDomain != domain.ToUpper())
                 {
                     continue;
                 }

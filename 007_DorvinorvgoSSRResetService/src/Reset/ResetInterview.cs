@@ -275,8 +275,8 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
         public ServiceResult finalStep(ResetFinishRequest end)
         {
 
-            // The connector is released only on a second call to finalStep, because the flag below
-            // is set on the first one.
+            // A call after one that threw releases the connector here (the flag below is still
+            // set); a successful call releases it after the reset event is written.
             if ((bInterviewOver) && (IsUsingConnector))
             {
                 m_oConnectorReset.CleanUp();
@@ -379,6 +379,12 @@ namespace Dorvinor.vgoSSR.ResetService.Reset
                             sessionEnd = DateTime.Now;
                             user.WriteResetEvent(this);
                             service.Users.Remove(User);
+
+                            if (IsUsingConnector)
+                            {
+                                m_oConnectorReset.CleanUp();
+                                m_oConnectorReset = null;
+                            }
                         }
                     }
                     
