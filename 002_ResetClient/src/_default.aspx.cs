@@ -419,6 +419,14 @@ namespace ResetClient
 
         protected void btNext_Click(object sender, System.EventArgs e)
         {
+            if (m_oReset == null)
+            {
+                // As in btResetPassword_Click: the session holding the reset has expired or was cleared
+                txtUsername.Text = "";
+                this.ShowUsernamePanel();
+                return;
+            }
+
             if (this.rbResetPassword.Checked)
             {
                 this.ShowNewPasswordPanel();

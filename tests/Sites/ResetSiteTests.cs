@@ -215,9 +215,15 @@ namespace Tests.Sites
             {
                 Assert.False(Server.Server.LogonUser("CORP", "user03", "User03#2024"));
                 Browser browser = PassQuiz("user03");
+                string choice = browser.Html;
                 browser.Post("btNext", "ResetOrUnlock", "rbUnlockAccount");
                 Assert.Contains("Your account was unlocked.", browser.Html);
                 Assert.True(Server.Server.LogonUser("CORP", "user03", "User03#2024"));
+
+                // Back to the choice and Next again: the finished reset is no longer in the session.
+                browser.Html = choice;
+                browser.Post("btNext", "ResetOrUnlock", "rbUnlockAccount");
+                Assert.True(browser.Shows("txtUsername"));
             }
             finally
             {
