@@ -187,7 +187,7 @@ namespace ResetClient
 
             labelIntro.Text = GetString("Text_Introduction");
             labelIntro.Visible = false;
-            int showIntroduction = (int)Registry.GetValue(keyName, "Reset_ShowIntroduction", 0);
+            int showIntroduction = (int)(Registry.GetValue(keyName, "Reset_ShowIntroduction", 0) ?? 0);
             if (showIntroduction != 0)
             {
                 labelIntro.Visible = true;
@@ -254,7 +254,8 @@ namespace ResetClient
                 string szDomain = Request["Domain"];
                 if (string.IsNullOrEmpty(szDomain))
                 {
-                    szDomain = (string)Registry.GetValue(keyName, "Default_ResetDomain", SSPRHelper.BaseDomainObjectEnumerator.GetMachineDomain());
+                    szDomain = (string)Registry.GetValue(keyName, "Default_ResetDomain", SSPRHelper.BaseDomainObjectEnumerator.GetMachineDomain())
+                        ?? SSPRHelper.BaseDomainObjectEnumerator.GetMachineDomain();
                 }
 
                 string[] domains = this.GetWebService().GetTrustedDomains();
