@@ -343,5 +343,26 @@ namespace Tests.Sites
                 Event(editor, P + "lbTrustDomains", P + "lbTrustDomains", domain);
             }
         }
+
+        [Fact]
+        public void QuestionIsSavedWithItsOwnAclWhileAnotherAdministratorOpensAnother()
+        {
+            const string food = "44444444-4444-4444-4444-444444444444";
+            new AddQuestionAclRequest { GUID = food, Acl = { new SSPRAcl { Domain = "CORP", Description = "Staff" }, new SSPRAcl { Domain = "SALES", Description = "Sales Team" } } }.Execute();
+            try
+            {
+                string html = Event(Get("questions.aspx"), P + "{" + food + "}");
+                AdminSiteTests other = new AdminSiteTests();
+                other.Event(other.Get("questions.aspx"), P + "{11111111-1111-1111-1111-111111111111}");
+                Post("questions.aspx", html, P + "btSubmit", "Modify");
+                XDocument questions = XDocument.Load(Server.Server.StoreFile("Questions.xml"));
+                Assert.Equal(new[] { "Sales Team", "Staff" }, questions.Root.Elements("QuestionAcl")
+                    .Where(e => (string)e.Element("GUID") == food).Select(e => (string)e.Element("Description")).OrderBy(d => d));
+            }
+            finally
+            {
+                new AddQuestionAclRequest { GUID = food }.Execute();
+            }
+        }
     }
 }

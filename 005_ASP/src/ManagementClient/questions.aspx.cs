@@ -28,11 +28,15 @@ namespace ManagementClient
         private const string HIDDEN_OLD_WRONG_WEIGHT = "OldWrongWeight";
         private const string KeyName = @"HKEY_LOCAL_MACHINE\SOFTWARE\Dorvinor\SSPR\SSPRService";
         /// <summary>
-        /// Static, so one array is shared by every request and session in the process. It holds
-        /// the ACL of the question PopulateAvailableGroupsAndUsers opened last, empty for a new
-        /// question, and BuildAclFromControls later reads it back.
+        /// Kept in the administrator's session, so another administrator's requests do not change
+        /// it. It holds the ACL of the question PopulateAvailableGroupsAndUsers opened last, empty
+        /// for a new question, and BuildAclFromControls later reads it back.
         /// </summary>
-        private static WebRef.SSPRAcl[] m_systemQuestionAcl = new WebRef.SSPRAcl[0];
+        private WebRef.SSPRAcl[] m_systemQuestionAcl
+        {
+            get { return (WebRef.SSPRAcl[])Session["acl"] ?? new WebRef.SSPRAcl[0]; }
+            set { Session["acl"] = value; }
+        }
 
         private const string COOKIE_LANG = "QUESTION_LANG";
         private const int MAX_WORD_LENGTH = 40;
