@@ -364,5 +364,11 @@ namespace Tests.Sites
                 new AddQuestionAclRequest { GUID = food }.Execute();
             }
         }
+
+        [Fact]
+        public void LinkOfAQuestionNoLongerStoredLeadsBackToTheList()
+        {
+            Assert.NotEmpty(Rows(Event(Get("questions.aspx"), P + "{" + Guid.NewGuid() + "}")));
+        }
     }
 }

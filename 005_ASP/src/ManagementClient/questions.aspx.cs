@@ -566,6 +566,13 @@ namespace ManagementClient
                 }
             }
 
+            if (sysQuestion == null)
+            {
+                // The question is gone or could not be read: back to the list, as Cancel does.
+                Response.Redirect(Request.Url.AbsoluteUri, true);
+                return;
+            }
+
             // The original status and weights travel in hidden fields. BuildQuestionFromControls
             // reads the old status back to decide between Disabled and Denied.
             this.Page.RegisterHiddenField(HIDDEN_STATUS, ((int)sysQuestion.Status).ToString());
