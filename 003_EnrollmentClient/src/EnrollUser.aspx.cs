@@ -150,6 +150,11 @@ namespace EnrollmentClient
 		protected void btStart_Click(object sender, System.EventArgs e)
 		{
 			RequestResult requestResult = GetWebService().GetServiceParameters(new ParametersInfoRequest());
+			if (!requestResult.Succeeded)
+			{
+				ShowMessagePanel(requestResult.ErrorMessage);
+				return;
+			}
 			ResetServiceParameters parameters = requestResult.Item as ResetServiceParameters;
 			// A required e-mail left blank fails here, before the format check.
 			if (parameters.UserEmailRequired && txtEmail.Text.Trim().Length == 0)
@@ -197,7 +202,7 @@ namespace EnrollmentClient
 				inlineError.Visible = true;
 				// Invalid-credential results are recognised only by these codes appearing inside
 				// ResultInfo. Any other failure is reported as a communication error and traced.
-				if (eo.Result.ResultInfo.IndexOf(INVALID_PASSWORD) > 0 || eo.Result.ResultInfo.IndexOf(USER_NOT_FOUND) > 0)
+				if (eo.Result.ResultInfo.IndexOf(INVALID_PASSWORD) >= 0 || eo.Result.ResultInfo.IndexOf(USER_NOT_FOUND) >= 0)
 				{
 					labelCredentialsError.Text = GetString("Error_InvalidCredentials");
 				}
@@ -211,7 +216,8 @@ namespace EnrollmentClient
 
 		protected void btNext_Click(object sender, System.EventArgs e)
 		{
-			if (enrollment == null)
+			// A failed server operation drops the progress but keeps the enrollment.
+			if (enrollment == null || progress == null)
 			{
 				ShowGreetingPage();
 				return;
