@@ -110,8 +110,15 @@ namespace ManagementClient
                         }
                     }
                 }
+                else
+                {
+                    GuiHelper.ShowErrorMessage(rr.ErrorMessage, labelMessage);
+                }
             }
-            catch (Exception) { }
+            catch (Exception exp)
+            {
+                GuiHelper.ShowErrorMessage(exp.Message, labelMessage);
+            }
         }
     }
 }

@@ -8,6 +8,7 @@ namespace ManagementClient
         protected System.Web.UI.WebControls.Button btSearch;
         protected System.Web.UI.WebControls.ListBox lbACL;
         protected System.Web.UI.WebControls.CheckBox ckShowUsers;
+        protected System.Web.UI.WebControls.Label labelMessage;
         protected System.Web.UI.HtmlControls.HtmlButton btOK;
         protected System.Web.UI.HtmlControls.HtmlButton btCancel;
         protected System.Web.UI.HtmlControls.HtmlForm form1;

@@ -20,7 +20,8 @@
     </td></tr>
     <tr><td class="cell_bot_end">
         <asp:ListBox ID="lbACL" runat="server" Rows="14" Width="360px" SelectionMode="Multiple" /><br />
-        <asp:CheckBox ID="ckShowUsers" runat="server" AutoPostBack="true" OnCheckedChanged="ckShowUsers_OnCheckedChanged" />
+        <asp:CheckBox ID="ckShowUsers" runat="server" AutoPostBack="true" OnCheckedChanged="ckShowUsers_OnCheckedChanged" /><br />
+        <asp:Label ID="labelMessage" runat="server" />
     </td></tr>
 </table>
 <div class="submit">
