@@ -254,8 +254,8 @@ namespace ResetClient
                 string szDomain = Request["Domain"];
                 if (string.IsNullOrEmpty(szDomain))
                 {
-                    szDomain = (string)Registry.GetValue(keyName, "Default_ResetDomain", SSPRHelper.BaseDomainObjectEnumerator.GetMachineDomain())
-                        ?? SSPRHelper.BaseDomainObjectEnumerator.GetMachineDomain();
+                    string szMachineDomain = SSPRHelper.BaseDomainObjectEnumerator.GetMachineDomain();
+                    szDomain = (string)Registry.GetValue(keyName, "Default_ResetDomain", szMachineDomain) ?? szMachineDomain;
                 }
 
                 string[] domains = this.GetWebService().GetTrustedDomains();
